@@ -1,0 +1,19 @@
+using Microsoft.AspNetCore;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Logging;
+using NLog.Web;
+
+namespace SelroTia
+{
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+            BuildWebHost(args).Run();
+        }
+
+        public static IWebHost BuildWebHost(string[] args) =>
+            WebHost.CreateDefaultBuilder(args).ConfigureLogging(builder => { builder.SetMinimumLevel(LogLevel.Trace); })
+                .UseNLog().UseStartup<Startup>().Build();
+    }
+}

@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Security;
+using RabbitMQ.Client;
+using RabbitMQ.Client.Events;
+
+namespace SelroTia.RabbitMQ.Client
+{
+  public class SynchronizedModelProducingConnection : IConnection
+  {
+    protected readonly IConnection _wrapped;
+
+    public SynchronizedModelProducingConnection(IConnection wrapped)
+    {
+      if (wrapped == null) throw new ArgumentNullException(nameof(wrapped));
+
+      _wrapped = wrapped;
+    }
+
+    #region IModelProducer
+
+    public IModel CreateModel()
+    {
+      var model = _wrapped.CreateModel();
+
+      return model is IRecoverable ? new SynchronizedRecoverableModel(model) : new SynchronizedModel(model);
+    }
+
+    #endregion
+
+    #region IConnection
+
+    public bool AutoClose
+    {
+      get => _wrapped.AutoClose;
+      set => _wrapped.AutoClose = value;
+    }
+
+    public ushort ChannelMax => _wrapped.ChannelMax;
+
+    public IDictionary<string, object> ClientProperties => _wrapped.ClientProperties;
+
+    public ShutdownEventArgs CloseReason => _wrapped.CloseReason;
+
+    public AmqpTcpEndpoint Endpoint => _wrapped.Endpoint;
+
+    public uint FrameMax => _wrapped.FrameMax;
+
+    public ushort Heartbeat => _wrapped.Heartbeat;
+
+    public bool IsOpen => _wrapped.IsOpen;
+
+    public AmqpTcpEndpoint[] KnownHosts => _wrapped.KnownHosts;
+
+    public IProtocol Protocol => _wrapped.Protocol;
+
+    public IDictionary<string, object> ServerProperties => _wrapped.ServerProperties;
+
+    public IList<ShutdownReportEntry> ShutdownReport => _wrapped.ShutdownReport;
+
+    public string ClientProvidedName => _wrapped.ClientProvidedName;
+
+    public ConsumerWorkService ConsumerWorkService => _wrapped.ConsumerWorkService;
+
+    public event EventHandler<CallbackExceptionEventArgs> CallbackException
+    {
+      add => _wrapped.CallbackException += value;
+      remove => _wrapped.CallbackException -= value;
+    }
+
+    public event EventHandler<ConnectionBlockedEventArgs> ConnectionBlocked
+    {
+      add => _wrapped.ConnectionBlocked += value;
+      remove => _wrapped.ConnectionBlocked -= value;
+    }
+
+    public event EventHandler<ShutdownEventArgs> ConnectionShutdown
+    {
+      add => _wrapped.ConnectionShutdown += value;
+      remove => _wrapped.ConnectionShutdown -= value;
+    }
+
+    public event EventHandler<EventArgs> ConnectionUnblocked
+    {
+      add => _wrapped.ConnectionUnblocked += value;
+      remove => _wrapped.ConnectionUnblocked -= value;
+    }
+
+    public void Abort()
+    {
+      _wrapped.Abort();
+    }
+
+    public void Abort(ushort reasonCode, string reasonText)
+    {
+      _wrapped.Abort(reasonCode, reasonText);
+    }
+
+    public void Abort(int timeout)
+    {
+      _wrapped.Abort(timeout);
+    }
+
+    public void Abort(ushort reasonCode, string reasonText, int timeout)
+    {
+      _wrapped.Abort(reasonCode, reasonText, timeout);
+    }
+
+    public void Close()
+    {
+      _wrapped.Close();
+    }
+
+    public void Close(ushort reasonCode, string reasonText)
+    {
+      _wrapped.Close(reasonCode, reasonText);
+    }
+
+    public void Close(int timeout)
+    {
+      _wrapped.Close(timeout);
+    }
+
+    public void Close(ushort reasonCode, string reasonText, int timeout)
+    {
+      _wrapped.Close(reasonCode, reasonText, timeout);
+    }
+
+    public void Dispose()
+    {
+      _wrapped.Dispose();
+    }
+
+    public void HandleConnectionBlocked(string reason)
+    {
+      _wrapped.HandleConnectionBlocked(reason);
+    }
+
+    public void HandleConnectionUnblocked()
+    {
+      _wrapped.HandleConnectionUnblocked();
+    }
+
+    #endregion
+
+    #region NetworkConnection
+
+    public int LocalPort => _wrapped.LocalPort;
+
+    public int RemotePort => _wrapped.RemotePort;
+
+    #endregion
+  }
+}

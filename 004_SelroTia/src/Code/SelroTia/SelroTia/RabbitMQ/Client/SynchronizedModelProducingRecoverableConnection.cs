@@ -1,0 +1,31 @@
+using System;
+using RabbitMQ.Client;
+
+namespace SelroTia.RabbitMQ.Client
+{
+  public class SynchronizedModelProducingRecoverableConnection
+    : SynchronizedModelProducingConnection, IRecoverable
+  {
+    private readonly IRecoverable _wrappedRecoverable;
+
+    public SynchronizedModelProducingRecoverableConnection(IConnection wrapped)
+      : base(wrapped)
+    {
+      if (wrapped == null) throw new ArgumentNullException(nameof(wrapped));
+
+      _wrappedRecoverable = wrapped as IRecoverable;
+      if (_wrappedRecoverable == null)
+        throw new ArgumentException("Given argument is not an instance of IRecoverable", nameof(wrapped));
+    }
+
+    #region IRecoverable
+
+    public event EventHandler<EventArgs> Recovery
+    {
+      add => _wrappedRecoverable.Recovery += value;
+      remove => _wrappedRecoverable.Recovery -= value;
+    }
+
+    #endregion
+  }
+}

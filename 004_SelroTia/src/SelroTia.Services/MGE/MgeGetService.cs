@@ -1,0 +1,51 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Common;
+using SelroTia.Apps;
+using SelroTia.Apps.Interfaces;
+using SelroTia.Services.StandardGet;
+using Microsoft.Extensions.Logging;
+using Dal.PostgreSQL.Entity;
+using RawRabbit;
+using Storage.Mongo;
+using Microsoft.Extensions.Caching.Memory;
+using Dal.PostgreSQL;
+
+namespace SelroTia.Services.MGE
+{
+    public abstract class MgeGetService : StandardGetService
+    {
+        protected IMgeApp _mgeApp;
+
+        public MgeGetService(IBusClient bus, IDal dal, IMemoryCache configCache, ILoggerFactory logger, StorageMongo storage
+            , ServiceXmlUrlResolver xmlResolver, IMgeApp mgeApp)
+            : base(bus, dal, configCache, logger, storage, xmlResolver)
+        {
+            _mgeApp = mgeApp;
+        }
+
+        protected override bool CheckService(ServiceRequest request)
+        {
+            return request.Query.ContainsKey("number") && request.Query.ContainsKey("docview");
+        }
+
+        protected override Document GetDocument(ServiceRequest request)
+        {
+            Document res = base.GetDocument(request);
+            if (request.Query.ContainsKey("number"))
+                res.OuterDocumentNumber = request.Query["number"].First();
+            return res;
+        }
+
+        protected override async Task<string> GetDocumentContent(ServiceRequest request)
+        {
+            FileDetail res = await _mgeApp.GetDocument(Config.EndpointAddress, Config.ServiceTimeout
+                                    , request.Query["number"].First()
+                                    , request.Query.ContainsKey("date") ? (DateTime?)DateTime.Parse(request.Query["date"].First(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal) : null
+                                    , Convert.ToInt32(request.Query["docview"].First())
+                                    , request.LogContext);
+            return res?.GetXml(request.RequestType != "head");    //при запросе head контент не читаем (ContentLength - для SFTP проблемы из-за того, что он ленивый)
+        }
+    }
+}
