@@ -1,0 +1,9 @@
+namespace Dal.PostgreSQL.Dictionary
+{
+    /// <summary>
+    /// Тип сервиса
+    /// </summary>
+    public enum ServiceType
+    {
+    }
+}
