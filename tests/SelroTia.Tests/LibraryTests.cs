@@ -65,6 +65,20 @@ namespace SelroTia.Tests
             Assert.Equal(data, lz4.Decompress(compressed));
         }
 
+        [Fact]
+        public async System.Threading.Tasks.Task StoredContentIsReadBackUntilDeleted()
+        {
+            var storage = new StorageMongo(Hosts.Mongo, "files");
+            var id = Guid.NewGuid();
+            var content = "<документ>" + new string('x', 100000) + "</документ>";
+            await storage.SaveContentAsync("S_001_007_01", id, content);
+            Assert.Equal(content, await storage.GetContentAsync(id));
+            Assert.True(await storage.FileExists(id));
+            await storage.DeleteContentAsync(id);
+            Assert.False(await storage.FileExists(id));
+            Assert.Null(await storage.GetContentAsync(id));
+        }
+
         private static short Insert(NpgsqlConnection connection, string sql)
         {
             using (var command = new NpgsqlCommand(sql, connection))
