@@ -49,6 +49,12 @@ start_mongo() {
     wait_port $mongo_port
 }
 
+start_gateway() {
+    dotnet build -v q -nologo 004_SelroTia/src/SelroTia.csproj >/dev/null
+    cd 004_SelroTia/src
+    ASPNETCORE_ENVIRONMENT=Development dotnet bin/Debug/net10.0/SelroTia.dll "$@"
+}
+
 stop_started() {
     for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done
 }
@@ -60,11 +66,16 @@ case "${1:-}" in
     test)
         start_postgresql fresh
         start_mongo
-        dotnet test -nologo SelroTia.slnx
+        dotnet build -v q -nologo SelroTia.slnx >/dev/null
+        (start_gateway > gateway.log 2>&1) &
+        pids+=($!)
+        wait_port 5000
+        dotnet test -nologo --no-build SelroTia.slnx
         ;;
     start)
         start_postgresql
         start_mongo
+        start_gateway
         ;;
     *)
         echo "usage: bash run.sh test|start" >&2

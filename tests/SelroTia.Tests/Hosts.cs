@@ -11,6 +11,9 @@ namespace SelroTia.Tests
             Environment.GetEnvironmentVariable("SELROTIA_POSTGRESQL")
             ?? "Host=127.0.0.1;Port=5432;Database=selrotia;Username=selrotia;Password=selrotia";
 
+        public static string Gateway =>
+            Environment.GetEnvironmentVariable("SELROTIA_GATEWAY") ?? "http://127.0.0.1:5000/";
+
         public static string Mongo =>
             Environment.GetEnvironmentVariable("SELROTIA_MONGO") ?? "mongodb://127.0.0.1:27017/selrotia";
     }

@@ -32,7 +32,7 @@ using SelroTia.Profiling.RawRabbit.Common;
 using SelroTia.Profiling.RawRabbit.Consumer.Eventing;
 using SelroTia.Profiling.RawRabbit.ErrorHandling;
 using SelroTia.RabbitMQ.Client;
-using SelroTia.RawRabbit.ErrorHandling;
+using SelroTia.Messaging.ErrorHandling;
 using Microsoft.AspNetCore.Mvc.Formatters;
 using Dal.PostgreSQL;
 using NLog.Web;
@@ -58,8 +58,9 @@ namespace SelroTia
         {
             services.AddMvc(config =>
                 {
+                    config.EnableEndpointRouting = false;
                     config.RespectBrowserAcceptHeader = true;
-                    config.InputFormatters.Add(new XmlSerializerInputFormatter());
+                    config.InputFormatters.Add(new XmlSerializerInputFormatter(config));
                     config.OutputFormatters.Add(new XmlSerializerOutputFormatter());
                 }
             );
@@ -236,7 +237,7 @@ namespace SelroTia
 
         public void Configure(IApplicationBuilder app, IHostingEnvironment env, Microsoft.Extensions.Logging.ILoggerFactory loggerFactory, IApplicationLifetime lifetime)
         {
-            env.ConfigureNLog("NLog.config");
+            NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(Path.Combine(env.ContentRootPath, "NLog.config"));
             NLog.LogManager.Configuration.DefaultCultureInfo = CultureInfo.InvariantCulture;
 
             var logger = loggerFactory.CreateLogger<Startup>();
@@ -261,7 +262,7 @@ namespace SelroTia
                 app.UseDeveloperExceptionPage();
             }
 
-            app.UseMiddleware<MiniProfilerMiddleware>();
+            app.UseMiddleware<SelroTia.Profiling.MiniProfilerMiddleware>();
 
             app.UseLogMiddleware();
 

@@ -9,6 +9,7 @@ namespace SelroTia
     {
         public static void Main(string[] args)
         {
+            System.AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
             BuildWebHost(args).Run();
         }
 

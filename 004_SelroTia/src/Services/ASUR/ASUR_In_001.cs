@@ -1,5 +1,6 @@
 using Common;
 using Dal.PostgreSQL;
+using Entity = Dal.PostgreSQL.Entity;
 using SelroTia.Apps.Interfaces;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;

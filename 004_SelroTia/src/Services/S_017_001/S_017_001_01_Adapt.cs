@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using RawRabbit;
 using RawRabbit.Context;
 using Storage.Mongo;
+using Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;

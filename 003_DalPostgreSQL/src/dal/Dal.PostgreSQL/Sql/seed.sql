@@ -85,6 +85,7 @@ INSERT INTO Service(Code) VALUES
     ('U_003_326_OUT'),
     ('U_003_340_IN'),
     ('U_003_341_OUT'),
+    ('U_004_329_In'),
     ('U_004_330_Out'),
     ('U_004_331_IN'),
     ('U_004_332_OUT'),

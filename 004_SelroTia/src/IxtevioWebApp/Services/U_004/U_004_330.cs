@@ -12,6 +12,27 @@ using Storage.Mongo;
 
 namespace SelroTia.Services.U_004
 {
+	public class U_004_329_In : StandardInService
+	{
+		public U_004_329_In(IBusClient bus, IDal dal, ILoggerFactory logger, StorageMongo storage, ServiceXmlUrlResolver<U_004_329_In> xmlResolver)
+			: base(bus, dal, logger, storage, xmlResolver)
+		{
+		}
+
+		protected override Dal.PostgreSQL.Entity.Document GetDocument(string content)
+		{
+			Dal.PostgreSQL.Entity.Document doc = base.GetDocument(content);
+
+			var nsManager = new XmlNamespaceManager(new NameTable());
+			nsManager.AddNamespace("s", "http://registry.agency.example/MGSN/StartupPermissionControlIn/v2.0");
+			doc.OuterDocumentID = XDocument.Parse(content)
+				.XPathSelectElement("/s:PermissionToStartupControlIn/s:documentID", nsManager)
+				?.Value;
+
+			return doc;
+		}
+	}
+
 	public class U_004_330_Out : StandardOutService
 	{
 		public override string SupplierServiceName => "U_004_329_In";

@@ -72,6 +72,12 @@ namespace SelroTia.Profiling.RabbitMQ.Client
             remove => _wrapped.ConnectionBlocked -= value;
         }
 
+        public event EventHandler<ConnectionRecoveryErrorEventArgs> ConnectionRecoveryError
+        {
+            add => _wrapped.ConnectionRecoveryError += value;
+            remove => _wrapped.ConnectionRecoveryError -= value;
+        }
+
         public event EventHandler<ShutdownEventArgs> ConnectionShutdown
         {
             add => _wrapped.ConnectionShutdown += value;
@@ -82,6 +88,12 @@ namespace SelroTia.Profiling.RabbitMQ.Client
         {
             add => _wrapped.ConnectionUnblocked += value;
             remove => _wrapped.ConnectionUnblocked -= value;
+        }
+
+        public event EventHandler<EventArgs> RecoverySucceeded
+        {
+            add => _wrapped.RecoverySucceeded += value;
+            remove => _wrapped.RecoverySucceeded -= value;
         }
 
         #endregion

@@ -67,6 +67,12 @@ namespace SelroTia.Profiling.RabbitMQ.Client
             set => _wrapped.VirtualHost = value;
         }
 
+        public Uri Uri
+        {
+            get => _wrapped.Uri;
+            set => _wrapped.Uri = value;
+        }
+
         public TaskScheduler TaskScheduler
         {
             get => _wrapped.TaskScheduler;
@@ -117,6 +123,14 @@ namespace SelroTia.Profiling.RabbitMQ.Client
         public IConnection CreateConnection(IList<string> hostnames, string clientProvidedName)
         {
             var wrappedConnection = _wrapped.CreateConnection(hostnames, clientProvidedName);
+            if (wrappedConnection is IRecoverable)
+                return new ProfiledModelProducingRecoverableConnection(wrappedConnection);
+            return new ProfiledModelProducingConnection(wrappedConnection);
+        }
+
+        public IConnection CreateConnection(IList<AmqpTcpEndpoint> endpoints)
+        {
+            var wrappedConnection = _wrapped.CreateConnection(endpoints);
             if (wrappedConnection is IRecoverable)
                 return new ProfiledModelProducingRecoverableConnection(wrappedConnection);
             return new ProfiledModelProducingConnection(wrappedConnection);

@@ -119,9 +119,9 @@ namespace SelroTia.Controllers
                         _xmlResolver);
 
                     Soap.CheckIsSoap(requestBody);
-                    var userAndPass = Soap.ExtractUserNameAndPassword(requestBody);
+                    (string userName, string password) userAndPass = Soap.ExtractUserNameAndPassword(requestBody);
                     requestContent = Soap.ExtractBody(requestBody);
-                    requestType = Soap.ParseSoapHeader(Request.Headers);
+                    requestType = Soap.ParseSoapHeader(Request.Headers, true);
                     serviceRequest = new ServiceRequest
                     {
                         RequestId = requestId.ToString(),
@@ -136,7 +136,7 @@ namespace SelroTia.Controllers
                 }
                 else
                 {
-                    var userAndPass = Http.ExtractUserNameAndPassword(Request.Headers["Authorization"], "iso-8859-1");
+                    (string userName, string password) userAndPass = Http.ExtractUserNameAndPassword(Request.Headers["Authorization"], "iso-8859-1");
                     requestContent = requestBody;
                     requestBody = null;
                     requestType = requestMethod.ToLower();
@@ -172,7 +172,7 @@ namespace SelroTia.Controllers
                 response = ServiceResponse.InvalidRequest                   
                    .WithRequestId(requestId)
                    .WithDescription(ex.Message)
-                   .WithHttpCode((int?)HttpStatusCode.InternalServerError);
+                   .WithHttpCode((int)HttpStatusCode.InternalServerError);
             }
 
             if (response.LogContext != null)
@@ -195,8 +195,8 @@ namespace SelroTia.Controllers
                 XNamespace NS1 = "http://octopus.ocean/000/Confirmation/v1.0";
 
                 result = Soap.WrapIntoSoap(
-                    soapHeader: null,
-                    soapBody: new XElement(SOAP_ENV + "Fault",
+                    headerElement: null,
+                    bodyElement: new XElement(SOAP_ENV + "Fault",
                         new XElement("faultcode", "Server"),
                         new XElement("faultstring", response.ResultDescription),
                         new XElement("detail",

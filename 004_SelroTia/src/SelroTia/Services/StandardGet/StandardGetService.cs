@@ -155,7 +155,7 @@ namespace SelroTia.Services.StandardGet
                 return serviceResponse.Content;
 
             if (serviceResponse.ResultCode == "003" || serviceResponse.ResultCode == "004")
-                return new XElement("error", new XElement("UnknownParserName"), new XElement("BLOB", serviceResponse.ResultDescription.ToHex())).ToString();
+                return new XElement("error", new XElement("UnknownParserName"), new XElement("BLOB", Common.Http.ToHex(serviceResponse.ResultDescription))).ToString();
 
             return null;
         }

@@ -3,7 +3,6 @@ using System.Linq;
 using SelroTia.Services.StandardInOut;
 using RawRabbit;
 using RawRabbit.Exceptions;
-using SelroTia.Services.Templates.Request;
 using Common;
 using Dal.PostgreSQL.Entity;
 using System.Xml.Linq;

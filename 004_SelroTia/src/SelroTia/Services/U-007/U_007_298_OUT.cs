@@ -1,7 +1,6 @@
 using SelroTia.Services.StandardInOut;
 using RawRabbit;
 using RawRabbit.Exceptions;
-using SelroTia.Services.Templates.Request;
 using Common;
 using Dal.PostgreSQL.Entity;
 using System.Xml.Linq;

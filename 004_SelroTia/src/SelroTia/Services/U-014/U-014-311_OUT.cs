@@ -2,7 +2,6 @@ using SelroTia.Services.StandardInOut;
 using RawRabbit;
 using RawRabbit.Exceptions;
 using System.Net;
-using SelroTia.Services.Templates.Request;
 using Common;
 using Dal.PostgreSQL.Entity;
 using Dal.PostgreSQL;

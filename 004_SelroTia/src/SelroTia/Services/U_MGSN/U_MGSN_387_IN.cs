@@ -11,7 +11,6 @@ using Storage.Mongo;
 using MongoDB.Bson;
 using Newtonsoft.Json;
 using RawRabbit;
-using RawRabbit.Operations.Request;
 
 // ReSharper disable once CheckNamespace
 namespace SelroTia.Services.U_MGSN{

@@ -1,4 +1,3 @@
-using Common.Xml;
 using SelroTia.Apps.Interfaces;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
@@ -43,6 +42,7 @@ namespace SelroTia.Services.U_MKA
 		protected abstract U_MKA_Config Config { get; }
 		protected abstract object GetDocument(string request);
 		public override string Name => GetType().Name;
+		public override string SupplierServiceName => throw new NotImplementedException();
 		protected override System.Collections.Generic.IEnumerable<string> ListenToExchanges => new [] {$"{Name}.process"};
 
 		public U_MKA_In(IBusClient bus, IDal dal, IMemoryCache configCache, ILoggerFactory logger, StorageMongo storage, ServiceXmlUrlResolver xmlResolver, IMkaApp mkaApp)

@@ -12,7 +12,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using RawRabbit;
 using RawRabbit.Context;
-using Service.Core.Constants;
 using Storage.Mongo;
 using Dal.PostgreSQL.Entity;
 

@@ -127,7 +127,7 @@ namespace SelroTia.Services.U_007
                             var sentMessage = _dal.PeekDocument(msg.UserId.Value, Id, msg.DocumentId, true);
                             if (sentMessage == null)
                             {
-                                throw new DocumentNotFoundInQueueException(msg.UserId.Value);
+                                throw new DocumentNotFoundInQueueException((short)msg.UserId.Value);
                             }
 
                             _dal.DequeueDocument(msg.UserId.Value, Id, messageUuid);

@@ -1,6 +1,7 @@
 namespace SelroTia.Services.S_006_001
 {
     using System.Xml.Linq;
+    using Common;
     using Dal.PostgreSQL;
     using SelroTia.Services.StandardInOut;
     using RawRabbit;

@@ -11,7 +11,6 @@ using SelroTia.Apps.Interfaces;
 using System.Xml.Linq;
 
 using System.Xml.XPath;
-using Common.Extensions;
 using Microsoft.AspNetCore.Hosting;
 
 namespace SelroTia.Services.S_018_001_03

@@ -3,7 +3,6 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Common;
-using Common.Extensions;
 using Dal.PostgreSQL;
 using Dal.PostgreSQL.Entity;
 using SelroTia.Services.StandardInOut;

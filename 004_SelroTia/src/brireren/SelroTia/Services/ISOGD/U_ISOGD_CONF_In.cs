@@ -4,14 +4,12 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Common;
-using Dal.Helpers;
 using Dal.PostgreSQL;
 using Dal.PostgreSQL.Entity;
 using SelroTia.Services.StandardInOut;
 using Microsoft.Extensions.Logging;
 using MongoDB.Bson;
 using RawRabbit;
-using RawRabbit.Operations.Request;
 using Storage.Mongo;
 
 namespace SelroTia.Services.ISOGD

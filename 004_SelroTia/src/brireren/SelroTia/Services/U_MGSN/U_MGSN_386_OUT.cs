@@ -10,7 +10,6 @@ using MongoDB.Bson;
 using Newtonsoft.Json;
 using RawRabbit;
 using Storage.Mongo;
-using RawRabbit.Operations.Request;
 using System.Xml;
 
 // ReSharper disable once CheckNamespace

@@ -69,7 +69,7 @@ namespace SelroTia.Services.StandardInOut {
                 try {
                     CorrectMessage(msg);
 
-                    var user = _dal.AuthorizeByLoginAndPasswordHash ((int) Id, msg.UserName, msg.Password.GetMD5 ());
+                    var user = _dal.AuthorizeByLoginAndPasswordHash ((int) Id, msg.UserName, Hasher.GetMD5 (msg.Password));
                     if (user == null)
                         return ServiceResponse.Unauthorized.WithRequestId (msg.RequestId)
                             .WithDescription ($"Неверные параметры аутентификации [логин: {msg.UserName}]. У системы нет прав доступа к сервису {Id}");

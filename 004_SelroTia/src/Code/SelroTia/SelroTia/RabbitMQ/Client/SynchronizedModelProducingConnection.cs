@@ -74,6 +74,12 @@ namespace SelroTia.RabbitMQ.Client
       remove => _wrapped.ConnectionBlocked -= value;
     }
 
+    public event EventHandler<ConnectionRecoveryErrorEventArgs> ConnectionRecoveryError
+    {
+      add => _wrapped.ConnectionRecoveryError += value;
+      remove => _wrapped.ConnectionRecoveryError -= value;
+    }
+
     public event EventHandler<ShutdownEventArgs> ConnectionShutdown
     {
       add => _wrapped.ConnectionShutdown += value;
@@ -84,6 +90,12 @@ namespace SelroTia.RabbitMQ.Client
     {
       add => _wrapped.ConnectionUnblocked += value;
       remove => _wrapped.ConnectionUnblocked -= value;
+    }
+
+    public event EventHandler<EventArgs> RecoverySucceeded
+    {
+      add => _wrapped.RecoverySucceeded += value;
+      remove => _wrapped.RecoverySucceeded -= value;
     }
 
     public void Abort()

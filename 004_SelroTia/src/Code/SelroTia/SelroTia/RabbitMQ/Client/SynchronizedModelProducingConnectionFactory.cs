@@ -33,6 +33,8 @@ namespace SelroTia.RabbitMQ.Client
 
     public string VirtualHost { get => _wrapped.VirtualHost; set => _wrapped.VirtualHost = value; }
 
+    public Uri Uri { get => _wrapped.Uri; set => _wrapped.Uri = value; }
+
     public System.Threading.Tasks.TaskScheduler TaskScheduler { get => _wrapped.TaskScheduler; set => _wrapped.TaskScheduler = value; }
 
     public TimeSpan HandshakeContinuationTimeout { get => _wrapped.HandshakeContinuationTimeout; set => _wrapped.HandshakeContinuationTimeout = value; }
@@ -74,6 +76,15 @@ namespace SelroTia.RabbitMQ.Client
     public IConnection CreateConnection(IList<string> hostnames, string clientProvidedName)
     {
       var connection = _wrapped.CreateConnection(hostnames, clientProvidedName);
+
+      return connection is IRecoverable
+        ? new SynchronizedModelProducingRecoverableConnection(connection)
+        : new SynchronizedModelProducingConnection(connection);
+    }
+
+    public IConnection CreateConnection(IList<AmqpTcpEndpoint> endpoints)
+    {
+      var connection = _wrapped.CreateConnection(endpoints);
 
       return connection is IRecoverable
         ? new SynchronizedModelProducingRecoverableConnection(connection)

@@ -12,7 +12,7 @@ using RawRabbit.ErrorHandling;
 using RawRabbit.Exceptions;
 using RawRabbit.Serialization;
 
-namespace SelroTia.RawRabbit.ErrorHandling
+namespace SelroTia.Messaging.ErrorHandling
 {
   public class ErrorHandlingStrategy : DefaultStrategy
   {

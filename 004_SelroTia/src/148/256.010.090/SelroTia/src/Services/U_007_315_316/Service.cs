@@ -4,8 +4,6 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using SelroTia.Service;
-using SelroTia.ServiceReference1;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using RawRabbit;
