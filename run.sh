@@ -23,7 +23,7 @@ start_postgresql() {
     until runuser -u postgres -- pg_isready -q -h 127.0.0.1; do sleep 1; done
     local psql="runuser -u postgres -- psql -q -v ON_ERROR_STOP=1"
     if [ "${1:-}" = fresh ]; then
-        $psql -c "DROP DATABASE IF EXISTS selrotia"
+        $psql -c "DROP DATABASE IF EXISTS selrotia WITH (FORCE)"
     fi
     $psql -tc "SELECT 1 FROM pg_roles WHERE rolname = 'selrotia'" | grep -q 1 ||
         $psql -c "CREATE ROLE selrotia LOGIN PASSWORD 'selrotia'"
@@ -52,7 +52,7 @@ start_mongo() {
 start_gateway() {
     dotnet build -v q -nologo 004_SelroTia/src/SelroTia.csproj >/dev/null
     cd 004_SelroTia/src
-    ASPNETCORE_ENVIRONMENT=Development dotnet bin/Debug/net10.0/SelroTia.dll "$@"
+    ASPNETCORE_ENVIRONMENT=Development exec dotnet bin/Debug/net10.0/SelroTia.dll
 }
 
 stop_started() {
@@ -67,7 +67,7 @@ case "${1:-}" in
         start_postgresql fresh
         start_mongo
         dotnet build -v q -nologo SelroTia.slnx >/dev/null
-        (start_gateway > gateway.log 2>&1) &
+        start_gateway > gateway.log 2>&1 &
         pids+=($!)
         wait_port 5000
         dotnet test -nologo --no-build SelroTia.slnx
@@ -75,7 +75,9 @@ case "${1:-}" in
     start)
         start_postgresql
         start_mongo
-        start_gateway
+        start_gateway &
+        pids+=($!)
+        wait $!
         ;;
     *)
         echo "usage: bash run.sh test|start" >&2
