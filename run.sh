@@ -29,7 +29,7 @@ start_postgresql() {
         $psql -c "CREATE ROLE selrotia LOGIN PASSWORD 'selrotia'"
     if ! $psql -tc "SELECT 1 FROM pg_database WHERE datname = 'selrotia'" | grep -q 1; then
         $psql -c "CREATE DATABASE selrotia OWNER selrotia"
-        PGPASSWORD=selrotia psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U selrotia -d selrotia -f $sql/schema.sql -f $sql/seed.sql
+        PGPASSWORD=selrotia psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U selrotia -d selrotia -f $sql/schema.sql -f $sql/seed.sql $(printf -- '-f %s ' $sql/seed-*.sql)
     fi
 }
 

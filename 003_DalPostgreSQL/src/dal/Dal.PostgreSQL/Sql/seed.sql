@@ -146,6 +146,3 @@ INSERT INTO Service(Code) VALUES
     ('U_ODOPM_001'),
     ('U_ODOPM_383'),
     ('U_SNILS_370');
-INSERT INTO Service_User(ServiceID, UserID) SELECT Service.ID, Users.ID FROM Service, Users
-    WHERE (Service.Code, Users.Login) IN (('S_001_007_01', 'producer'), ('S_001_007_02', 'consumer'));
-INSERT INTO Queue(ServiceID, SystemID) SELECT ID, 3 FROM Service WHERE Code IN ('S_001_007_02');
