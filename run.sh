@@ -44,7 +44,7 @@ wait_port() {
 
 start_mongo() {
     dotnet build -v q -nologo stubs/MongoServer/MongoServer.csproj >/dev/null
-    dotnet stubs/MongoServer/bin/Debug/net10.0/MongoServer.dll $mongo_port &
+    dotnet stubs/MongoServer/bin/Debug/net10.0/MongoServer.dll $mongo_port >/dev/null &
     pids+=($!)
     wait_port $mongo_port
 }
@@ -57,6 +57,7 @@ start_gateway() {
 
 stop_started() {
     for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done
+    wait
 }
 trap stop_started EXIT
 
