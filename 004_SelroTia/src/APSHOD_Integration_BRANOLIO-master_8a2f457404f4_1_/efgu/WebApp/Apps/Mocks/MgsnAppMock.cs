@@ -12,7 +12,7 @@ namespace SelroTia.Apps.Mocks
         {
             if (number.StartsWith("test_non_existent"))
             {
-                return null;
+                return Task.FromException<FileDetail>(new SelroTia.Exceptions.DocumentNotFoundException($"Requesting document N \"{number}\" not found"));
             }
 
             return Task.FromResult(new FileDetail { Content = new byte[0] });
