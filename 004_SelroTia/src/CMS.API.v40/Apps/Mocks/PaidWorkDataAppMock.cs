@@ -11,7 +11,7 @@ namespace SelroTia.Apps.Mocks
         {
             var result = @"<S:Envelope xmlns:S=""http://schemas.xmlsoap.org/soap/envelope/"">
    <S:Body>
-      <ns2:responsePaidWorkData xmlns:ns2=""http://ws.aisubp.iissoft.com"">
+      <ns2:responsePaidWorkData xmlns:ns2=""http://ws.paidwork.example"">
          <LIST_HEADER>
             <TITLE>Данные по титульным спискам для ЕИСИО</TITLE>
             <DATE_BEGIN>2019-01-01</DATE_BEGIN>

@@ -168,7 +168,7 @@ namespace SelroTia.Services.ODOPM
         private string GetDocumentResponse(Document document, string content)
         {
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(new NameTable());
-            nsmgr.AddNamespace("s", "http://op.gateway.example/receive_changes");
+            nsmgr.AddNamespace("s", "http://changes.example/receive_changes");
             var doc = XDocument.Parse(content);
             var inContent = doc.XPathSelectElement("/s:ChangeElement/s:in", nsmgr)?.Value;
             var inType = doc.XPathSelectElement("/s:ChangeElement/s:intype", nsmgr);
