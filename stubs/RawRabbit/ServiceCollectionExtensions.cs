@@ -38,7 +38,8 @@ namespace RawRabbit.Extensions.Client
                 Password = configuration.Password,
                 AutomaticRecoveryEnabled = configuration.AutomaticRecovery,
                 TopologyRecoveryEnabled = configuration.TopologyRecovery,
-                NetworkRecoveryInterval = configuration.RecoveryInterval
+                NetworkRecoveryInterval = configuration.RecoveryInterval,
+                UseBackgroundThreadsForIO = true
             });
             inner.AddSingleton(ChannelFactoryConfiguration.Default);
             inner.AddSingleton<IChannelFactory, ChannelFactory>();
