@@ -22,8 +22,8 @@ namespace SelroTia.Services.ISOGD
         protected override Dal.PostgreSQL.Entity.Document GetDocument(string content)
         {
             var ns = new XmlNamespaceManager(new NameTable());
-            ns.AddNamespace("ns1", "http://bus.registry.example/ISOGD/COMMON_CONF_IN/v1.0");
-            ns.AddNamespace("ns2", "http://bus.registry.example/ISOGD/COMMON_CONF/v1.0");
+            ns.AddNamespace("ns1", "http://gateway.citydocs.example/ISOGD/COMMON_CONF_IN/v1.0");
+            ns.AddNamespace("ns2", "http://gateway.citydocs.example/ISOGD/COMMON_CONF/v1.0");
             var xDoc = XDocument.Parse(content);
             var caseType = xDoc.XPathSelectElement("/ns1:infoWrapperIn/ns1:document/ns2:registrationProtocol/ns2:CaseType", ns)?.Value;
             if (caseType == null)
