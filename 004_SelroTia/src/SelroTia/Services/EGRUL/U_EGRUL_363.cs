@@ -65,7 +65,7 @@ namespace SelroTia.Services.EGRUL
 
                         var resolver = new XmlNamespaceManager(new NameTable());
                         resolver.AddNamespace("s", "http://schemas.xmlsoap.org/soap/envelope/");
-                        resolver.AddNamespace("a", "http://coordinate.example/rkis_gu/coordinate/v5/");
+                        resolver.AddNamespace("a", "http://asguf.mos.ru/rkis_gu/coordinate/v5/");
                         var xdoc = XDocument.Parse(msg.FullSoapMessage);
                         var xServiceNumber = xdoc.XPathSelectElement("/s:Envelope/s:Header/a:ServiceHeader/a:ServiceNumber", resolver);
 
@@ -385,9 +385,9 @@ namespace SelroTia.Services.EGRUL
 
         public XElement OgrnInnMessage(Guid requestId, string serviceNumber, string ogrn = null, string inn = null)
         {
-            XNamespace res = @"http://coordinate.example/rkis_gu/coordinate/v5/"; // Namespace по умолчанию для xml-запроса
+            XNamespace res = @"http://asguf.mos.ru/rkis_gu/coordinate/v5/"; // Namespace по умолчанию для xml-запроса
             XNamespace xsi = @"http://www.w3.org/2001/XMLSchema-instance";     // Ns для указания типа NULL
-            XNamespace ns = @"http://coordinate.example/rkis_gu/coordinate/v5/";
+            XNamespace ns = @"http://asguf.mos.ru/rkis_gu/coordinate/v5/";
 
             var messageClass = new XElement(
                 res + "TaskMessage",                                // <ns:TaskMessage>

@@ -476,7 +476,7 @@ namespace SelroTia.Services.S_002_001_03
                             }
                         }
 
-                        var asyncRequest = _dal.GetAsyncRequest(outerRequestId: asyncTicket);
+                        var asyncRequest = _dal.GetAsyncRequest(messageId: asyncTicket);
 
                         if (asyncRequest == null || asyncRequest.ErrorText != null)
                         {
