@@ -100,7 +100,6 @@ namespace SelroTia.Services.U_MKA
 										    new XElement("Key", this.U_MKA_391Config.Custom.Notes),
 										    new XElement("Value", getChild("Notes"))):null
 							    )
-						    )
 						    ,
 						    getChildren("AdmArea").Any()
 							    ?
@@ -112,7 +111,7 @@ namespace SelroTia.Services.U_MKA
 									    new XElement("DicId", this.U_MKA_391Config.Custom.AdmArea_DicId)
 								    )))
 							    : null
-					    ))));
+					    )))));
 		    return (d);
 	    }
     }

@@ -158,7 +158,7 @@ namespace SelroTia.Services.U_007
                                   .WithDescription("Не задан FileName"));
                             }
 
-                            var asyncRequest = _dal.GetAsyncRequest(null, null, msg.RequestId);
+                            var asyncRequest = _dal.GetAsyncRequest(msg.AsyncRequestId, null, msg.RequestId);
                             if (asyncRequest == null)
                             {
                                 return ServiceResponseExtensions.AsSystemEvent(ServiceResponse.InvalidRequest
@@ -330,7 +330,7 @@ namespace SelroTia.Services.U_007
 
             if (asyncRequest.DocumentID != null)
             {
-                var doc = _dal.PeekDocument((int)user.ID, Id, asyncRequest.DocumentID.Value);
+                var doc = _dal.PeekDocument((int)user.ID, Id, asyncRequest.DocumentID.Value, false);
                 if (doc == null)
                 {
                     throw new DocumentNotFoundInQueueException(user.ID);
