@@ -36,6 +36,9 @@ start_postgresql() {
 start_rabbitmq() {
     rabbitmqctl -q status >/dev/null 2>&1 || rabbitmq-server -detached
     until rabbitmqctl -q await_startup >/dev/null 2>&1; do sleep 1; done
+    if [ "${1:-}" = fresh ]; then
+        rabbitmqctl -q stop_app && rabbitmqctl -q reset && rabbitmqctl -q start_app
+    fi
 }
 
 wait_port() {
@@ -62,9 +65,9 @@ stop_started() {
 trap stop_started EXIT
 
 install_hosts
-start_rabbitmq
 case "${1:-}" in
     test)
+        start_rabbitmq fresh
         start_postgresql fresh
         start_mongo
         dotnet build -v q -nologo SelroTia.slnx >/dev/null
@@ -74,6 +77,7 @@ case "${1:-}" in
         dotnet test -nologo --no-build SelroTia.slnx
         ;;
     start)
+        start_rabbitmq
         start_postgresql
         start_mongo
         start_gateway &

@@ -49,7 +49,7 @@ namespace SelroTia.Tests
         private static async Task<XDocument> WaitForDoc(string requestId)
         {
             var answer = await GetDoc(requestId);
-            for (var i = 0; i < 50 && Value(answer, "resultCode") == "005"; i++)
+            for (var i = 0; i < 50 && (Value(answer, "resultCode") == "005" || Value(answer, "resultCode") == "004"); i++)
             {
                 await Task.Delay(200);
                 answer = await GetDoc(requestId);
