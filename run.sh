@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs and starts what the gateway needs on this machine, then runs the tests or the gateway.
 #   bash run.sh test    fresh database, Mongo stand-in and gateway started, all tests run
-#   bash run.sh start   the gateway in Development with its hosts
+#   bash run.sh start   the same fresh hosts, then the gateway in Development
 set -euo pipefail
 cd "$(dirname "$0")"
 root=$(pwd)
@@ -77,8 +77,8 @@ case "${1:-}" in
         dotnet test -nologo --no-build SelroTia.slnx
         ;;
     start)
-        start_rabbitmq
-        start_postgresql
+        start_rabbitmq fresh
+        start_postgresql fresh
         start_mongo
         start_gateway &
         pids+=($!)
