@@ -1,7 +1,7 @@
 // Stand-in MongoDB server for tests and local runs (no MongoDB server can be installed here).
 // In-memory and small: it speaks the wire protocol (OP_QUERY handshake, OP_MSG) and answers the
-// commands MongoDB.Driver sends for StorageMongo's calls: hello/isMaster, ping, buildInfo,
-// insert, find (equality filters), delete, endSessions and killCursors.
+// commands MongoDB.Driver sends for StorageMongo's calls: isMaster/hello, insert (documents with
+// their _id), find (plain equality filters) and delete.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
@@ -175,39 +175,17 @@ namespace MongoServer
                     case "isMaster":
                     case "ismaster":
                         return Hello(connectionId);
-                    case "ping":
-                        return new BsonDocument("ok", 1.0);
-                    case "buildInfo":
-                    case "buildinfo":
-                        return new BsonDocument
-                        {
-                            { "version", "7.0.0" },
-                            { "versionArray", new BsonArray { 7, 0, 0, 0 } },
-                            { "maxBsonObjectSize", MaxBsonObjectSize },
-                            { "ok", 1.0 }
-                        };
                     case "insert":
                         return Insert(command, db);
                     case "find":
                         return Find(command, db);
                     case "delete":
                         return Delete(command, db);
-                    case "endSessions":
-                        return new BsonDocument("ok", 1.0);
-                    case "killCursors":
-                        return new BsonDocument
-                        {
-                            { "cursorsKilled", new BsonArray() },
-                            { "cursorsNotFound", command.GetValue("cursors", new BsonArray()) },
-                            { "cursorsAlive", new BsonArray() },
-                            { "cursorsUnknown", new BsonArray() },
-                            { "ok", 1.0 }
-                        };
                     default:
                         return Error($"no such command: '{name}'", 59, "CommandNotFound");
                 }
             }
-            catch (Exception e) when (e is InvalidCastException || e is KeyNotFoundException || e is NotSupportedException)
+            catch (Exception e) when (e is InvalidCastException || e is KeyNotFoundException)
             {
                 return Error($"{name}: {e.Message}", 2, "BadValue");
             }
@@ -241,12 +219,7 @@ namespace MongoServer
             {
                 foreach (BsonValue value in added)
                 {
-                    BsonDocument document = value.AsBsonDocument;
-                    if (!document.Contains("_id"))
-                    {
-                        document.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
-                    }
-                    documents.Add(document);
+                    documents.Add(value.AsBsonDocument);
                 }
             }
             return new BsonDocument { { "n", added.Count }, { "ok", 1.0 } };
@@ -300,21 +273,12 @@ namespace MongoServer
             return new BsonDocument { { "n", deleted }, { "ok", 1.0 } };
         }
 
-        // A filter is a conjunction of top-level fields, each either a value or {$eq: value}.
+        // A filter is a conjunction of top-level fields, each compared with a value.
         private static bool Matches(BsonDocument document, BsonDocument filter)
         {
             foreach (BsonElement condition in filter)
             {
-                BsonValue expected = condition.Value;
-                if (expected is BsonDocument operators && operators.ElementCount > 0 && operators.GetElement(0).Name.StartsWith("$"))
-                {
-                    if (operators.ElementCount != 1 || !operators.Contains("$eq"))
-                    {
-                        throw new NotSupportedException($"unsupported filter on '{condition.Name}': {operators}");
-                    }
-                    expected = operators["$eq"];
-                }
-                if (!document.TryGetValue(condition.Name, out BsonValue actual) || !SameValue(actual, expected))
+                if (!document.TryGetValue(condition.Name, out BsonValue actual) || !SameValue(actual, condition.Value))
                 {
                     return false;
                 }

@@ -17,7 +17,7 @@ using RawRabbit.Exceptions;
 
 namespace RawRabbit
 {
-    public interface IBusClient<out TMessageContext> : IShutdown where TMessageContext : IMessageContext
+    public interface IBusClient<out TMessageContext> : IShutdown
     {
         ISubscription SubscribeAsync<T>(Func<T, TMessageContext, Task> subscribeMethod, Action<ISubscriptionConfigurationBuilder> configuration = null);
 
@@ -35,14 +35,8 @@ namespace RawRabbit
 
 namespace RawRabbit.Context
 {
-    public interface IMessageContext
+    public class MessageContext
     {
-        Guid GlobalRequestId { get; set; }
-    }
-
-    public class MessageContext : IMessageContext
-    {
-        public Guid GlobalRequestId { get; set; }
     }
 }
 
@@ -55,9 +49,6 @@ namespace RawRabbit.Common
 
     public interface ISubscription : IDisposable
     {
-        string QueueName { get; }
-        string ConsumerTag { get; }
-        bool Active { get; }
     }
 
     // Called just before a message is published on the channel; the task completes when the broker has taken it.
@@ -69,8 +60,6 @@ namespace RawRabbit.Common
     public interface INamingConventions
     {
         Func<string> ErrorExchangeNamingConvention { get; set; }
-        Func<Type, string> ExchangeNamingConvention { get; set; }
-        Func<Type, string> QueueNamingConvention { get; set; }
     }
 
     public interface IBasicPropertiesProvider
@@ -187,7 +176,5 @@ namespace RawRabbit.Logging
     public interface ILogger
     {
         void LogWarning(string message);
-
-        void LogError(string message, Exception exception);
     }
 }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
 using System.Threading.Tasks;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
@@ -23,8 +22,6 @@ namespace RawRabbit
 {
     public class BusClient : IBusClient
     {
-        private const string GlobalIdHeader = "global_execution_id";
-
         private readonly IChannelFactory _channelFactory;
         private readonly IConsumerFactory _consumerFactory;
         private readonly ITopologyProvider _topology;
@@ -32,7 +29,6 @@ namespace RawRabbit
         private readonly IErrorHandlingStrategy _errorHandling;
         private readonly IPublishAcknowledger _acknowledger;
         private readonly IBasicPropertiesProvider _properties;
-        private readonly INamingConventions _conventions;
         private readonly RawRabbitConfiguration _config;
         private readonly Logging.ILogger _logger;
         private readonly ConcurrentDictionary<string, TaskCompletionSource<object>> _pendingRequests = new ConcurrentDictionary<string, TaskCompletionSource<object>>();
@@ -49,7 +45,6 @@ namespace RawRabbit
             IErrorHandlingStrategy errorHandling,
             IPublishAcknowledger acknowledger,
             IBasicPropertiesProvider properties,
-            INamingConventions conventions,
             RawRabbitConfiguration config,
             Logging.ILoggerFactory loggerFactory)
         {
@@ -60,7 +55,6 @@ namespace RawRabbit
             _errorHandling = errorHandling;
             _acknowledger = acknowledger;
             _properties = properties;
-            _conventions = conventions;
             _config = config;
             _logger = loggerFactory.CreateLogger(nameof(BusClient));
         }
@@ -69,9 +63,8 @@ namespace RawRabbit
         {
             var cfg = new SubscriptionConfiguration();
             configuration?.Invoke(cfg);
-            ApplyDefaults<T>(cfg, cfg.SubscriberId);
             return Consume(cfg, (consumer, args) => _errorHandling.ExecuteAsync(
-                () => subscribeMethod(_serializer.Deserialize<T>(args.Body), CreateContext(args)),
+                () => subscribeMethod(_serializer.Deserialize<T>(args.Body), new MessageContext()),
                 exception => _errorHandling.OnSubscriberExceptionAsync(consumer, cfg, args, exception)));
         }
 
@@ -79,9 +72,8 @@ namespace RawRabbit
         {
             var cfg = new OperationConfiguration();
             configuration?.Invoke(cfg);
-            ApplyDefaults<T>(cfg, null);
             await _topology.DeclareExchangeAsync(cfg.Exchange).ConfigureAwait(false);
-            var properties = _properties.GetProperties<T>(p => SetGlobalId(p, globalMessageId));
+            var properties = _properties.GetProperties<T>();
             await PublishRawAsync(cfg.Exchange.ExchangeName, cfg.RoutingKey, properties, _serializer.Serialize(message)).ConfigureAwait(false);
         }
 
@@ -89,11 +81,10 @@ namespace RawRabbit
         {
             var cfg = new OperationConfiguration();
             configuration?.Invoke(cfg);
-            ApplyDefaults<TRequest>(cfg, null);
             return Consume(cfg, (consumer, args) => _errorHandling.ExecuteAsync(
                 async () =>
                 {
-                    var response = await onMessage(_serializer.Deserialize<TRequest>(args.Body), CreateContext(args)).ConfigureAwait(false);
+                    var response = await onMessage(_serializer.Deserialize<TRequest>(args.Body), new MessageContext()).ConfigureAwait(false);
                     var properties = _properties.GetProperties<TResponse>(p => p.CorrelationId = args.BasicProperties.CorrelationId);
                     await PublishRawAsync(string.Empty, args.BasicProperties.ReplyTo, properties, _serializer.Serialize(response)).ConfigureAwait(false);
                 },
@@ -104,7 +95,6 @@ namespace RawRabbit
         {
             var cfg = new OperationConfiguration();
             configuration?.Invoke(cfg);
-            ApplyDefaults<TRequest>(cfg, null);
             await _topology.DeclareExchangeAsync(cfg.Exchange).ConfigureAwait(false);
             var replyQueue = GetReplyQueue();
             var correlationId = Guid.NewGuid().ToString();
@@ -117,7 +107,6 @@ namespace RawRabbit
                     p.ReplyTo = replyQueue;
                     p.CorrelationId = correlationId;
                     p.Expiration = ((long)_config.RequestTimeout.TotalMilliseconds).ToString(CultureInfo.InvariantCulture);
-                    SetGlobalId(p, globalMessageId);
                 });
                 await PublishRawAsync(cfg.Exchange.ExchangeName, cfg.RoutingKey, properties, _serializer.Serialize(message)).ConfigureAwait(false);
                 try
@@ -163,13 +152,6 @@ namespace RawRabbit
             _channelFactory.Dispose();
         }
 
-        private void ApplyDefaults<T>(OperationConfiguration cfg, string subscriberId)
-        {
-            cfg.Exchange.ExchangeName ??= _conventions.ExchangeNamingConvention(typeof(T));
-            cfg.Queue.QueueName ??= _conventions.QueueNamingConvention(typeof(T)) + (subscriberId == null ? string.Empty : "_" + subscriberId);
-            cfg.RoutingKey ??= string.Empty;
-        }
-
         // Declares exchange, queue and binding, then consumes on a channel of its own. On a topic exchange the
         // binding key gets ".#", so that "X" also receives "X.async" and the like ('#' matches zero words too).
         private ISubscription Consume(OperationConfiguration cfg, Func<IRawConsumer, BasicDeliverEventArgs, Task> onMessage)
@@ -183,8 +165,8 @@ namespace RawRabbit
             var channel = _channelFactory.CreateChannel();
             var consumer = _consumerFactory.CreateConsumer(cfg, channel);
             consumer.OnMessageAsync = (sender, args) => onMessage(consumer, args);
-            var consumerTag = channel.BasicConsume(cfg.Queue.FullQueueName, cfg.NoAck, consumer);
-            var subscription = new Subscription(cfg.Queue.FullQueueName, consumerTag, consumer);
+            channel.BasicConsume(cfg.Queue.FullQueueName, cfg.NoAck, consumer);
+            var subscription = new Subscription(consumer);
             lock (_subscriptions)
             {
                 _subscriptions.Add(subscription);
@@ -237,21 +219,6 @@ namespace RawRabbit
             }
             await ack.ConfigureAwait(false);
         }
-
-        private static void SetGlobalId(IBasicProperties properties, Guid globalMessageId)
-        {
-            properties.Headers[GlobalIdHeader] = (globalMessageId == Guid.Empty ? Guid.NewGuid() : globalMessageId).ToString();
-        }
-
-        private static MessageContext CreateContext(BasicDeliverEventArgs args)
-        {
-            var globalId = Guid.Empty;
-            if (args.BasicProperties.Headers != null && args.BasicProperties.Headers.TryGetValue(GlobalIdHeader, out var value) && value is byte[] bytes)
-            {
-                Guid.TryParse(Encoding.UTF8.GetString(bytes), out globalId);
-            }
-            return new MessageContext { GlobalRequestId = globalId };
-        }
     }
 
     public static class BusClientExtensions
@@ -266,25 +233,19 @@ namespace RawRabbit
     internal class Subscription : ISubscription
     {
         private readonly IRawConsumer _consumer;
+        private bool _active = true;
 
-        public Subscription(string queueName, string consumerTag, IRawConsumer consumer)
+        public Subscription(IRawConsumer consumer)
         {
-            QueueName = queueName;
-            ConsumerTag = consumerTag;
-            Active = true;
             _consumer = consumer;
         }
-
-        public string QueueName { get; }
-        public string ConsumerTag { get; }
-        public bool Active { get; private set; }
 
         // Stops deliveries; messages in hand can still be acknowledged.
         public void Cancel()
         {
-            if (Active)
+            if (_active)
             {
-                Active = false;
+                _active = false;
                 _consumer.Disconnect();
             }
         }

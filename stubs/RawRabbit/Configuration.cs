@@ -186,16 +186,14 @@ namespace RawRabbit.Configuration.Subscribe
 
     public class SubscriptionConfiguration : OperationConfiguration, ISubscriptionConfigurationBuilder
     {
-        // Appended to the default queue name when the caller names no queue.
-        public string SubscriberId { get; set; }
-
         ISubscriptionConfigurationBuilder ISubscriptionConfigurationBuilder.WithExchange(Action<IExchangeConfigurationBuilder> exchange) => With(() => exchange(Exchange));
 
         ISubscriptionConfigurationBuilder ISubscriptionConfigurationBuilder.WithQueue(Action<IQueueConfigurationBuilder> queue) => With(() => queue(Queue));
 
         ISubscriptionConfigurationBuilder ISubscriptionConfigurationBuilder.WithRoutingKey(string routingKey) => With(() => RoutingKey = routingKey);
 
-        ISubscriptionConfigurationBuilder ISubscriptionConfigurationBuilder.WithSubscriberId(string subscriberId) => With(() => SubscriberId = subscriberId);
+        // Names a default queue only, and the callers always name their queue.
+        ISubscriptionConfigurationBuilder ISubscriptionConfigurationBuilder.WithSubscriberId(string subscriberId) => this;
 
         private SubscriptionConfiguration With(Action change)
         {

@@ -16,9 +16,7 @@ using RawRabbit.Configuration.Queue;
 using RawRabbit.Configuration.Respond;
 using RawRabbit.Configuration.Subscribe;
 using RawRabbit.Consumer.Abstraction;
-using RawRabbit.Consumer.Eventing;
 using RawRabbit.Exceptions;
-using RawRabbit.Logging;
 using RawRabbit.Serialization;
 
 namespace RawRabbit.Channel
@@ -214,8 +212,6 @@ namespace RawRabbit.Common
     public class NamingConventions : INamingConventions
     {
         public Func<string> ErrorExchangeNamingConvention { get; set; } = () => "default_error_exchange";
-        public Func<Type, string> ExchangeNamingConvention { get; set; } = type => (type.Namespace ?? type.Name).ToLowerInvariant();
-        public Func<Type, string> QueueNamingConvention { get; set; } = type => type.Name.ToLowerInvariant();
     }
 
     // The AMQP type property names the message's .NET type, which IMessageSerializer.Deserialize(args) reads back.
@@ -289,41 +285,6 @@ namespace RawRabbit.Consumer.Eventing
             if (Model.IsOpen && !string.IsNullOrEmpty(ConsumerTag))
             {
                 Model.BasicCancel(ConsumerTag);
-            }
-        }
-    }
-
-    // Hands each delivery to OnMessageAsync off the dispatch thread, then acknowledges it unless the handler already did.
-    public class EventingBasicConsumerFactory : IConsumerFactory
-    {
-        private readonly ILogger _logger;
-
-        public EventingBasicConsumerFactory(ILoggerFactory loggerFactory)
-        {
-            _logger = loggerFactory.CreateLogger(nameof(EventingBasicConsumerFactory));
-        }
-
-        public IRawConsumer CreateConsumer(IConsumerConfiguration cfg, IModel channel)
-        {
-            channel.BasicQos(0, cfg.PrefetchCount, false);
-            var consumer = new EventingRawConsumer(channel);
-            consumer.Received += (sender, args) => Task.Run(() => HandleAsync(consumer, cfg, sender, args));
-            return consumer;
-        }
-
-        private async Task HandleAsync(EventingRawConsumer consumer, IConsumerConfiguration cfg, object sender, BasicDeliverEventArgs args)
-        {
-            try
-            {
-                await consumer.OnMessageAsync(sender, args).ConfigureAwait(false);
-            }
-            catch (Exception exception)
-            {
-                _logger.LogError($"Handling message '{args.BasicProperties.MessageId}' with routing key '{args.RoutingKey}' failed.", exception);
-            }
-            if (!cfg.NoAck && !consumer.AcknowledgedTags.Contains(args.DeliveryTag) && consumer.Model.IsOpen)
-            {
-                consumer.Model.BasicAck(args.DeliveryTag, false);
             }
         }
     }
@@ -444,11 +405,6 @@ namespace RawRabbit.Logging.NLog
         public void LogWarning(string message)
         {
             _logger.Warn(message);
-        }
-
-        public void LogError(string message, Exception exception)
-        {
-            _logger.Error(exception, message);
         }
     }
 }

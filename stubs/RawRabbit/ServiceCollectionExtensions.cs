@@ -9,9 +9,6 @@ using RawRabbit.Channel;
 using RawRabbit.Channel.Abstraction;
 using RawRabbit.Common;
 using RawRabbit.Configuration;
-using RawRabbit.Consumer.Abstraction;
-using RawRabbit.Consumer.Eventing;
-using RawRabbit.Context;
 using RawRabbit.ErrorHandling;
 using RawRabbit.Serialization;
 
@@ -43,7 +40,6 @@ namespace RawRabbit.Extensions.Client
             });
             inner.AddSingleton(ChannelFactoryConfiguration.Default);
             inner.AddSingleton<IChannelFactory, ChannelFactory>();
-            inner.AddTransient<IConsumerFactory, EventingBasicConsumerFactory>();
             inner.AddSingleton<IMessageSerializer, JsonMessageSerializer>();
             inner.AddTransient<IErrorHandlingStrategy, DefaultStrategy>();
             inner.AddSingleton<IPublishAcknowledger, PublishAcknowledger>();
@@ -52,12 +48,10 @@ namespace RawRabbit.Extensions.Client
             inner.AddSingleton<ITopologyProvider, TopologyProvider>();
             inner.AddSingleton<Logging.ILoggerFactory>(new Logging.NLog.LoggerFactory());
             inner.AddSingleton<IBusClient, BusClient>();
-            inner.AddSingleton<IBusClient<MessageContext>>(provider => provider.GetRequiredService<IBusClient>());
             custom?.Invoke(inner);
 
             var busProvider = inner.BuildServiceProvider();
             services.AddSingleton<IBusClient>(_ => busProvider.GetRequiredService<IBusClient>());
-            services.AddSingleton<IBusClient<MessageContext>>(_ => busProvider.GetRequiredService<IBusClient<MessageContext>>());
             return services;
         }
     }

@@ -23,8 +23,6 @@ namespace SelroTia.Services.U_007
     /// </summary>
     public abstract class U_ODOPM_In : ServiceBase
     {
-        protected readonly IMemoryCache _configCache;
-
         /// <summary>
         /// Название записи в сообщениях об ошибках
         /// </summary>
@@ -44,7 +42,6 @@ namespace SelroTia.Services.U_007
           StorageMongo storage, ServiceXmlUrlResolver xmlResolver)
           : base(bus, dal, logger, storage, xmlResolver)
         {
-            _configCache = configCache;
         }
 
         /// <summary>
