@@ -93,16 +93,18 @@ namespace SelroTia.Tests
             using (var connection = new NpgsqlConnection(Hosts.PostgreSql))
             {
                 connection.Open();
+                // the seed keeps no password as its bare MD5
+                Assert.Equal(0, Insert(connection, "SELECT COUNT(*) FROM Users WHERE lower(PasswordHash) IN (md5('producer'), md5('consumer'))"));
                 var system = Insert(connection, "SELECT COALESCE(MAX(SystemID), 0) + 1 FROM Users");
                 outId = Insert(connection, $"INSERT INTO Service(Code) VALUES ('{code}') RETURNING ID");
-                userId = Insert(connection, $"INSERT INTO Users(Name, Login, PasswordHash, SystemID) VALUES ('c', '{code}', md5('secret'), {system}) RETURNING ID");
+                userId = Insert(connection, $"INSERT INTO Users(Name, Login, PasswordHash, SystemID) VALUES ('c', '{code}', crypt(md5('секрет'), gen_salt('bf')), {system}) RETURNING ID");
                 Insert(connection, $"INSERT INTO Service_User(ServiceID, UserID) VALUES ({outId}, {userId}) RETURNING 0");
                 Insert(connection, $"INSERT INTO Queue(ServiceID, SystemID) VALUES ({outId}, {system}) RETURNING ID");
             }
 
             var dal = new DalPostgreSQL(Hosts.PostgreSql);
             Assert.Equal(outId, dal.GetServiceIdByCode(code.ToLower()));
-            Assert.Equal(userId, dal.AuthorizeByLoginAndPasswordHash(outId, code, Hasher.GetMD5("secret")).ID);
+            Assert.Equal(userId, dal.AuthorizeByLoginAndPasswordHash(outId, code, Hasher.GetMD5("секрет")).ID);
             Assert.Null(dal.AuthorizeByLoginAndPasswordHash(outId, code, Hasher.GetMD5("wrong")));
 
             var confirmUid = Guid.NewGuid().ToString();

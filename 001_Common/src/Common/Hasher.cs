@@ -36,7 +36,7 @@ namespace Common
                 return null;
             }
 
-            return GetMD5(Encoding.ASCII.GetBytes(input));
+            return GetMD5(Encoding.UTF8.GetBytes(input));
         }
     }
 }

@@ -90,7 +90,7 @@ LIMIT 1", new { ID = documentId, ConfirmUID = confirmUid });
         /// </summary>
         /// <param name="serviceId"> ID-шник сервиса </param>
         /// <param name="login"> Логин </param>
-        /// <param name="PasswordMd5"> Хэш пароля </param>
+        /// <param name="PasswordMd5"> MD5-хэш пароля, сверяется с его bcrypt-хэшем с солью </param>
         /// <returns> Пользователь </returns>
         public User AuthorizeByLoginAndPasswordHash(int serviceId, string login, string PasswordMd5)
         {
@@ -100,7 +100,8 @@ LIMIT 1", new { ID = documentId, ConfirmUID = confirmUid });
 FROM Users
     INNER JOIN Service_User ON Service_User.UserID = Users.ID
 WHERE Users.Login = COALESCE(@Login,N'Anonymous')
-    AND lower(Users.PasswordHash) = COALESCE(lower(@PasswordMD5),'')
+    AND Users.PasswordHash = CASE WHEN Users.PasswordHash = '' THEN COALESCE(lower(@PasswordMD5),'')
+        ELSE crypt(lower(@PasswordMD5), Users.PasswordHash) END
     AND Service_User.ServiceID = @ServiceID
     AND Users.Enabled = true
     AND Service_User.Enabled = true", new { ServiceID = serviceId, Login = login, PasswordMD5 = PasswordMd5 });

@@ -21,7 +21,7 @@ namespace Dal.PostgreSQL.Entity
         public string Login;
 
         /// <summary>
-        /// MD5-хэш пароля пользователя
+        /// bcrypt-хэш с солью от MD5-хэша пароля пользователя (пусто - пароль не задан)
         /// </summary>
         public string PasswordHash;
         

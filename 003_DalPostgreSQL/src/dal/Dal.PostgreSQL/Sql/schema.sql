@@ -1,4 +1,5 @@
 -- Schema of the tables and the routine that DalPostgreSQL uses
+CREATE EXTENSION IF NOT EXISTS pgcrypto;
 CREATE TABLE Service (
     ID           smallserial  PRIMARY KEY,
     Code         varchar(100) NOT NULL UNIQUE,
@@ -9,7 +10,7 @@ CREATE TABLE Users (
     ID           smallserial  PRIMARY KEY,
     Name         varchar(255) NOT NULL,
     Login        varchar(100) NOT NULL UNIQUE,
-    PasswordHash varchar(32),
+    PasswordHash varchar(60),
     SystemID     smallint     NOT NULL,
     Enabled      boolean      NOT NULL DEFAULT true
 );

@@ -1,8 +1,8 @@
 -- Rows a first run needs: services (Code = the service's Name), users and their rights, queues of the Out services
 INSERT INTO Users(Name, Login, PasswordHash, SystemID) VALUES
     ('Anonymous', 'Anonymous', '', 1),
-    ('producer', 'producer', md5('producer'), 2),
-    ('consumer', 'consumer', md5('consumer'), 3);
+    ('producer', 'producer', crypt(md5('producer'), gen_salt('bf', 10)), 2),
+    ('consumer', 'consumer', crypt(md5('consumer'), gen_salt('bf', 10)), 3);
 INSERT INTO Service(Code) VALUES
     ('ASUR_In_001'),
     ('GPZU_In_001'),
