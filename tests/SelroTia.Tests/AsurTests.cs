@@ -92,23 +92,33 @@ namespace SelroTia.Tests
         private static Task<XDocument> ByTicket(string ticket) =>
             PostV3("GetDocumentsByAsyncTicket", "getDocumentsByAsyncTicketRequest", $"<v:AsyncTicket>{ticket}</v:AsyncTicket>");
 
-        [Fact]
-        public async Task DocumentAskedByAsurV3IsServedByItsTicket()
-        {
-            var process = await PostV3("GetDocuments", "getDocumentsRequest", "<v:TaskData><v:ResultView>BinaryView</v:ResultView><v:Parameter>"
-                + "<ServiceProperties><regnumber>77-1/2026</regnumber><date>2026-11-30</date></ServiceProperties></v:Parameter></v:TaskData>");
-            Assert.Equal("PROCESS", Value(process, "Status"));
-            var ticket = Value(process, "AsyncTicket");
+        private static Task<XDocument> AskBinaryView(string regNumber) => PostV3("GetDocuments", "getDocumentsRequest", "<v:TaskData><v:ResultView>BinaryView</v:ResultView><v:Parameter>"
+            + $"<ServiceProperties><regnumber>{regNumber}</regnumber><date>2026-11-30</date></ServiceProperties></v:Parameter></v:TaskData>");
 
+        private static async Task<XDocument> WaitForResult(string ticket)
+        {
             var result = await ByTicket(ticket);
-            Assert.Equal("INPROGRESS", Value(result, "Status"));
             for (var i = 0; i < 100 && Value(result, "Status") == "INPROGRESS"; i++)
             {
                 await Task.Delay(300);
                 result = await ByTicket(ticket);
             }
+            return result;
+        }
+
+        [Fact]
+        public async Task DocumentAskedByAsurV3IsServedByItsTicket()
+        {
+            var process = await AskBinaryView("77-1/2026");
+            Assert.Equal("PROCESS", Value(process, "Status"));
+            // the archive (mocked) has no document of this number
+            var missing = await AskBinaryView("test_non_existent-1/2026");
+
+            Assert.Equal("INPROGRESS", Value(await ByTicket(Value(process, "AsyncTicket")), "Status"));
+            var result = await WaitForResult(Value(process, "AsyncTicket"));
             Assert.Equal("RESULT", Value(result, "Status"));
             Assert.Equal("idd_B5AEF9D3-38CB-4EBA-AF56-DCA4410FDEEE", Value(result, "FileIdInStore"));
+            Assert.Equal("REJECT", Value(await WaitForResult(Value(missing, "AsyncTicket")), "Status"));
 
             Assert.Equal("REJECT", Value(await ByTicket(Guid.NewGuid().ToString()), "Status"));
         }

@@ -49,6 +49,15 @@ namespace SelroTia.Tests
         }
 
         [Fact]
+        public async Task ErrorPageOfAFailingRequestReachesTheClient()
+        {
+            // ASUR_In_001 fails on a body that is no SOAP envelope; the Development error page answers it
+            var response = await Client.PostAsync("soap/ASUR_In_001", new StringContent("<a/>", Encoding.UTF8, "text/xml"));
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Contains("NullReferenceException", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task EveryServiceIsLoaded()
         {
             var services = typeof(ServiceContainer).Assembly.GetTypes()

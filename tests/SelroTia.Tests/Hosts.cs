@@ -14,6 +14,9 @@ namespace SelroTia.Tests
         public static string Gateway =>
             Environment.GetEnvironmentVariable("SELROTIA_GATEWAY") ?? "http://127.0.0.1:5000/";
 
+        public static string RabbitMq =>
+            Environment.GetEnvironmentVariable("SELROTIA_RABBITMQ") ?? "127.0.0.1";
+
         public static string Mongo =>
             Environment.GetEnvironmentVariable("SELROTIA_MONGO") ?? "mongodb://127.0.0.1:27017/selrotia";
     }

@@ -1,6 +1,13 @@
 using System;
+using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Dal.PostgreSQL;
+using Dal.PostgreSQL.Entity;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using RabbitMQ.Client;
 using Xunit;
 using static SelroTia.Tests.GatewayTests;
 
@@ -16,16 +23,18 @@ namespace SelroTia.Tests
         /// </summary>
         private static async Task<XDocument> WaitForDoc(string service, string docNum)
         {
-            var body = $@"<g:GetResponse xmlns:g=""http://bus.ugd.mos.ru/000/GetResponse/v1.0""><g:docNum>{docNum}</g:docNum></g:GetResponse>";
             XDocument answer = null;
             for (var i = 0; i < 50 && (answer == null || Value(answer, "resultCode") == "005" || Value(answer, "resultCode") == "004"); i++)
             {
                 if (answer != null)
                     await Task.Delay(200);
-                answer = await Post(service, "getDoc", Envelope("producer", "producer", body));
+                answer = await GetDoc(service, docNum);
             }
             return answer;
         }
+
+        private static Task<XDocument> GetDoc(string service, string docNum) => Post(service, "getDoc", Envelope("producer", "producer",
+            $@"<g:GetResponse xmlns:g=""http://bus.ugd.mos.ru/000/GetResponse/v1.0""><g:docNum>{docNum}</g:docNum></g:GetResponse>"));
 
         [Fact]
         public async Task PublishedRecordIsSentToOdopmAndItsResultReturned()
@@ -58,6 +67,66 @@ namespace SelroTia.Tests
 
             Assert.Equal("1", Value(await WaitForDoc("U_007_313_314", first), "status"));
             Assert.Equal("1", Value(await WaitForDoc("U_007_313_314", second), "status"));
+        }
+    
+        private static short UserId(string login)
+        {
+            using (var connection = new NpgsqlConnection(Hosts.PostgreSql))
+            using (var command = new NpgsqlCommand($"SELECT ID FROM Users WHERE Login = '{login}'", connection))
+            {
+                connection.Open();
+                return (short)command.ExecuteScalar();
+            }
+        }
+
+        [Fact]
+        public async Task RecordOfAnotherServiceOrUserIsNotFound()
+        {
+            var dal = new DalPostgreSQL(Hosts.PostgreSql);
+            foreach (var (service, login) in new[] { ("U_007_303_304", "producer"), ("U_007_301_302", "consumer") })
+            {
+                var docNum = "AGR-" + Guid.NewGuid().ToString("N");
+                dal.AddAsyncRequest(new AsyncRequest { ServiceId = (short)dal.GetServiceIdByCode(service), MessageID = Guid.NewGuid(),
+                    UserID = UserId(login), OuterRequestID = docNum, ErrorText = "не своя ошибка" });
+                Assert.Equal("004", Value(await GetDoc("U_007_301_302", docNum), "resultCode"));
+                Assert.Equal("004", Value(await GetDoc("U_007_313_314", docNum), "resultCode"));
+            }
+        }
+
+        private static string Permission(string number) =>
+            $"<d:Permission><d:PermissionNumber>{number}</d:PermissionNumber><d:PermissionBeginDate>2026-01-01</d:PermissionBeginDate>"
+            + $"<d:PermissionEndDate>2027-01-01</d:PermissionEndDate><d:PermissionFile>{number}.pdf</d:PermissionFile><d:PermissionStatus>действует</d:PermissionStatus></d:Permission>";
+
+        private static string Item(XElement catalog, string comment) =>
+            catalog.Descendants("Item").Single(i => (string)i.Element("Comment") == comment).Element("Value").Value;
+
+        [Fact]
+        public async Task EveryPermissionIsSentAsItsOwnRecordWithItsFiles()
+        {
+            using (var connection = new ConnectionFactory { HostName = Hosts.RabbitMq }.CreateConnection())
+            using (var channel = connection.CreateModel())
+            {
+                var queue = channel.QueueDeclare().QueueName;
+                channel.QueueBind(queue, "U_003_322_323.outbound", "#");
+                var published = await Post("U_003_322_323", "publishData", Envelope("producer", "producer",
+                    @"<w:infoWrapperIn xmlns:w=""http://bus.registry.example/003/U_003_322_IN/v1.1"" xmlns:d=""http://bus.registry.example/003/U_003_322_323/v1.1"">"
+                    + $"<w:documentID>DOC-{Guid.NewGuid():N}</w:documentID><w:delete>0</w:delete><w:documentNumber>1</w:documentNumber><w:document>"
+                    + "<d:ID>1</d:ID><d:ObjectName>Дом</d:ObjectName><d:ObjectAddress>ул. Примерная, 1</d:ObjectAddress><d:Coordinates>1 1</d:Coordinates>"
+                    + "<d:AreaCoordinates>1 1</d:AreaCoordinates>" + Permission("RS-1") + Permission("RS-2")
+                    + "<d:AdmArea>ЦАО</d:AdmArea><d:District>Арбат</d:District><d:ConstructionWorkType>строительство</d:ConstructionWorkType>"
+                    + "<d:MainFunctional>жилое</d:MainFunctional><d:SourceOfFinance>частное</d:SourceOfFinance><d:ObjectStatus>строится</d:ObjectStatus>"
+                    + "<d:EntryState>действует</d:EntryState></w:document></w:infoWrapperIn>"));
+                Assert.Equal("000", Value(published, "resultCode"));
+
+                BasicGetResult sent = null;
+                for (var i = 0; i < 50 && (sent = channel.BasicGet(queue, true)) == null; i++)
+                    await Task.Delay(200);
+                var transform = XDocument.Parse((string)JObject.Parse(Encoding.UTF8.GetString(sent.Body))["Content"]);
+                var catalogs = transform.Descendants("Catalog").ToLookup(c => (string)c.Element("CatalogId"));
+                // ID_Permission and ID_PermissionFile of the seed's U_003_322_323Config
+                Assert.Equal(new[] { "RS-1", "RS-2" }, catalogs["3222"].Select(c => Item(c, "system_object_id")));
+                Assert.Equal(new[] { "RS-1", "RS-2" }, catalogs["3223"].Select(c => Item(c, "system_global_object_id")));
+            }
         }
     }
 }

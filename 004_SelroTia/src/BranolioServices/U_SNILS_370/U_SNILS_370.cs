@@ -127,8 +127,8 @@ namespace SelroTia.Services.U_SNILS_370
 
                 var newStorageId = Guid.NewGuid();
 
-                msg.DocumentId = _dal.AddDocument(msg.RequestId, new Document { ServiceID = this.Id, StorageId = newStorageId, cUserID = (short)msg.UserId.Value });
                 await SaveContent(newStorageId, info);
+                msg.DocumentId = _dal.AddDocument(msg.RequestId, new Document { ServiceID = this.Id, StorageId = newStorageId, cUserID = (short)msg.UserId.Value });
 
                 asyncRequest.DocumentID = msg.DocumentId;
                 _dal.UpdateAsyncRequest(asyncRequest);

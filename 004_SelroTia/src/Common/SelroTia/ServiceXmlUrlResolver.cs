@@ -193,6 +193,7 @@ namespace SelroTia
 					xWsdl.XPathSelectElements("/wsdl:definitions/wsdl:types/xsd:schema", _namespaceManager))
 				.Select(schema => new XsdInfo(schema.AbsoluteNamespace, schema.AbsoluteNamespace, schema.Url))
 			);
+			var queued = new HashSet<(string, string)>(xsdQueue.Select(xsd => (xsd.Url, xsd.RelativeNamespace)));
 
 			while (!xsdQueue.IsEmpty)
 			{
@@ -211,7 +212,8 @@ namespace SelroTia
 					var nestedSchemas = xsdImport.XPathSelectElements("/xsd:schema", _namespaceManager);
 					foreach (var nestedSchema in ExtractAllImportedXsds(import.Url, import.RelativeNamespace, nestedSchemas))
 					{
-						xsdQueue.Enqueue(nestedSchema);
+						if (queued.Add((nestedSchema.Url, nestedSchema.RelativeNamespace)))
+							xsdQueue.Enqueue(nestedSchema);
 					}
 				}
 			}

@@ -42,8 +42,15 @@ namespace SelroTia
             var responseBodyStream = new MemoryStream();
             context.Response.Body = responseBodyStream;
 
-            // Call the next delegate/middleware in the pipeline
-            await this._next(context);
+            try
+            {
+                // Call the next delegate/middleware in the pipeline
+                await this._next(context);
+            }
+            finally
+            {
+                context.Response.Body = bodyStream;
+            }
 
             responseBodyStream.Seek(0, SeekOrigin.Begin);
 

@@ -156,8 +156,8 @@ namespace SelroTia.Services.EGRUL
             if (_dal.GetDocument(null, msg.RequestId) != null)
                 throw new WarningException($"Документ с confirmId {msg.RequestId} уже добавлен");
 
-            var documentId = msg.DocumentId = _dal.AddDocument(msg.RequestId, new Document { ServiceID = Id, StorageId = storageId, cUserID = (short)msg.UserId });
             await SaveContent(storageId, content);
+            var documentId = msg.DocumentId = _dal.AddDocument(msg.RequestId, new Document { ServiceID = Id, StorageId = storageId, cUserID = (short)msg.UserId });
 
             asyncRequest.DocumentID = msg.DocumentId;
             _dal.UpdateAsyncRequest(asyncRequest);

@@ -373,7 +373,7 @@ namespace SelroTia.Services.U_007
 											new XElement("Item",
 												new XElement("Comment", "system_object_id"),
 												new XElement("Key", U_003_322_323Config.Custom.system_object_id),
-												new XElement("Value", documentId),
+												new XElement("Value", getTagPermission(permission, "PermissionNumber")),
 												new XElement("Pk", true)
 											),
 											/* { U_003_322_323Config.Custom.system_global_object_id } */

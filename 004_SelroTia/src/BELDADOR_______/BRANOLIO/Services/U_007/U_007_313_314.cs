@@ -323,7 +323,7 @@ namespace SelroTia.Services.U_007
         private async Task<ServiceResponse> GetDocOrException(string requestId, string docNum, User user)
         {
             var asyncRequest = _dal.GetAsyncRequest(null, docNum);
-            if (asyncRequest == null)
+            if (asyncRequest == null || asyncRequest.ServiceId != Id || asyncRequest.UserID != user.ID)
             {
                 throw new AsyncRequestNotFoundException(user.ID, docNum);
             }

@@ -135,7 +135,7 @@ namespace SelroTia.Services.S_002_001_03
 
                 if ((xmlView && binView && !xmlViewExist && !binViewExist) ||
                     (xmlView && !binView && !xmlViewExist) ||
-                    (xmlView && binView && !binViewExist))
+                    (binView && !binViewExist))
                 {
                     AddError(asyncRequest, "Данные не найдены");
                     return ServiceResponse.Ok

@@ -124,7 +124,8 @@ namespace SelroTia.Profiling.RawRabbit.Consumer.Eventing
             catch (AlreadyClosedException)
             {
                 _logger.LogWarning("Unable to ack message, channel is allready closed.");
-                _processedButNotAcked.Add(args.BasicProperties.MessageId);
+                if (args.BasicProperties.IsMessageIdPresent())
+                    _processedButNotAcked.Add(args.BasicProperties.MessageId);
             }
         }
 
