@@ -53,7 +53,7 @@ namespace SelroTia.Apps.Implementations
 					.Select(h => h.Value.ToString())
 					.FirstOrDefault();
 				fileDetail.ContentType = response.ContentType;
-				fileDetail.ContentLength = response.ContentLength > 0 ? response.ContentLength : fileDetail.Content.Length;
+				fileDetail.ContentLength = response.ContentLength > 0 ? response.ContentLength : fileDetail.Content?.Length ?? 0;
 
 				if (fileDetail.Content == null)
 				{

@@ -18,7 +18,7 @@ namespace SelroTia.Apps.Implementations
 
 		private EventId EventId => new EventId(Common.StableHash.GetStableHashCode(AppName), AppName);
 
-		public DazuApp(ILogger<OdopmApp> logger)
+		public DazuApp(ILogger<DazuApp> logger)
 		{
 			_logger = logger;
 		}

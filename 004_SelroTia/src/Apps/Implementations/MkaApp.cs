@@ -63,7 +63,7 @@ namespace SelroTia.Apps.Implementations
 
 				var documnet = XDocument.Parse(content);
 				var body = documnet.XPathSelectElement("/s:Envelope/s:Body", namespaceManager);
-				var result = body?.Nodes()?.Aggregate("", (b, node) => node.ToString());
+				var result = body?.Nodes()?.Aggregate("", (b, node) => b + node.ToString());
 
 				return result;
 			}

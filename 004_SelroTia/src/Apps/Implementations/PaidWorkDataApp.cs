@@ -21,7 +21,7 @@ namespace SelroTia.Apps.Implementations
 
 		private EventId EventId => new EventId(Common.StableHash.GetStableHashCode(AppName), AppName);
 
-		public PaidWorkDataApp(ILogger<OdopmApp> logger)
+		public PaidWorkDataApp(ILogger<PaidWorkDataApp> logger)
 		{
 			_logger = logger;
 		}

@@ -110,7 +110,7 @@ namespace SelroTia.Profiling
 
     public static decimal DurationMillisecondsSoFar(this MiniProfiler profiler)
     {
-      var st = MiniProfiler.Current.GetStopwatch();
+      var st = profiler.GetStopwatch();
       return GetRoundedMilliseconds(st.ElapsedTicks, st.Frequency);
     }
 

@@ -26,14 +26,19 @@ namespace SelroTia.Profiling
     {
       var pathSegments = new Uri(context.Request.GetDisplayUrl()).AbsolutePath; //hide query string from name, since it could contain personal data
       MiniProfiler.StartNew($"{context.Request.Method} {pathSegments}");
-      await _next.Invoke(context).ConfigureAwait(false);
-
-      MiniProfiler.Current.Stop();
-      var logContext = context.Items.ToLogContext();
-      logContext.Add("total_ms", MiniProfiler.Current.DurationMilliseconds);
-      using (_logger.BeginScope(logContext))
+      try
       {
-        _logger.LogInformation("Timing details:" + Environment.NewLine + MiniProfiler.Current.ToReport());
+        await _next.Invoke(context).ConfigureAwait(false);
+      }
+      finally
+      {
+        MiniProfiler.Current.Stop();
+        var logContext = context.Items.ToLogContext();
+        logContext.Add("total_ms", MiniProfiler.Current.DurationMilliseconds);
+        using (_logger.BeginScope(logContext))
+        {
+          _logger.LogInformation("Timing details:" + Environment.NewLine + MiniProfiler.Current.ToReport());
+        }
       }
     }
   }

@@ -90,7 +90,7 @@ namespace SelroTia.Services.ASUR
                             }
 
                             var data = signAndSend.XPathSelectElement("/SignAndSend/Data", asurManager)?.Nodes()
-                                .Aggregate("", (b, node) => node.ToString());
+                                .Aggregate("", (b, node) => b + node.ToString());
                             if (data == null)
                             {
                                 throw new ArgumentException("Не задан документ для подписи");
@@ -122,7 +122,7 @@ namespace SelroTia.Services.ASUR
                             var fromOrgCode = sendTask.XPathSelectElement("/SendTask/FromOrgCode")?.Value;
                             var toOrgCode = sendTask.XPathSelectElement("/SendTask/ToOrgCode")?.Value;
                             var data = sendTask.XPathSelectElement("/SendTask/Data")?.Nodes()
-                                .Aggregate("", (b, node) => node.ToString());
+                                .Aggregate("", (b, node) => b + node.ToString());
                             if (string.IsNullOrEmpty(data))
                             {
                                 throw new ArgumentException("Не задан документ для подписи");
@@ -599,7 +599,7 @@ namespace SelroTia.Services.ASUR
             asurManager.AddNamespace("a", "http://asguf.mos.ru/rkis_gu/coordinate/v5/");
 
             var toOrgCode = xDoc
-                .XPathSelectElement("/s:Envelope/s:Header/a:ServiceHeader/a:FromOrgCode", asurManager)?.Value;
+                .XPathSelectElement("/s:Envelope/s:Header/a:ServiceHeader/a:ToOrgCode", asurManager)?.Value;
 
             return toOrgCode;
         }

@@ -28,7 +28,7 @@ namespace SelroTia.Services.S_015_001
         public override string GetResponseContent(ServiceResponse serviceResponse)
         {
             if (!serviceResponse.IsSystemEvent)
-                base.GetResponseContent(serviceResponse);
+                return base.GetResponseContent(serviceResponse);
 
             if (serviceResponse.ResultCode == "003" && serviceResponse.ResultDescription.Contains("Неверный requestID"))
             {

@@ -79,7 +79,7 @@ namespace SelroTia.Services.U_004
 			if (nodes != null && nodes.Any())
 			{
 				res.Add(new XElement(uriOut + "PermissionToStartupControl",
-					nodes.Select(ew => XElement.Parse(ew.ToString()))));
+					nodes.OfType<XElement>().Select(ew => XElement.Parse(ew.ToString()))));
 			}
 
 			return res.ToString();

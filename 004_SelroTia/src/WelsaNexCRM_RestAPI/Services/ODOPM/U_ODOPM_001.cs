@@ -179,7 +179,7 @@ namespace SelroTia.Services.ODOPM
 
                             var odopmResponseContent = result.XPathSelectElement("/s:Envelope/s:Body", ns)
                                 ?.Nodes()
-                                .Aggregate("", (b, node) => node.ToString());
+                                .Aggregate("", (b, node) => b + node.ToString());
 
                             //Получение детальной информации о документе
                             var detailInfoDocument = new XDocument(
@@ -343,7 +343,7 @@ namespace SelroTia.Services.ODOPM
                                             (await Task.WhenAll(attribute.Value.Select(async v => new XElement("value", await GetOdopmIdFromDictionaryByName(attribute.DicId, v, logContext)))))
                                         )
                                     )
-                                    ).Select(a => a.Result),
+                                    ).Select(a => a.GetAwaiter().GetResult()),
                                     catalog.LinkItems?.Select(attribute => new XElement("attribute",
                                         new XAttribute("field_id", attribute.Key),
                                         new XAttribute("type", attribute.Type),

@@ -216,7 +216,7 @@ namespace SelroTia.Services.S_002_001_03
                     new XAttribute(XNamespace.Xmlns + "chemistry", chemistry.ToString()),
                     new XElement(atom + "id", $"urn:uuid:{asyncTicketId}"),
                     new XElement(atom + "title", $"{number}.pdf"),
-                    new XElement(atom + "updated", DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")),
+                    new XElement(atom + "updated", DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")),
                     new XElement(cmisra + "content",
                         new XElement(cmisra + "mediatype", "application/pdf"),
                         new XElement(chemistry + "filename", $"{number}.pdf"),

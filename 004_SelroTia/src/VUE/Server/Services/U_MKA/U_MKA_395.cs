@@ -48,7 +48,7 @@ namespace SelroTia.Services.U_MKA
 				?
 				base.GetDocumentNumber(xml)
 				:
-				XDocument.Parse(xCdata.Value).Element(_inNamespace + "document").Element(_inNamespace + "Order").Element(_inNamespace + "OrderID")?.Value;
+				XDocument.Parse(xCdata.Value).Element(_inNamespace + "document")?.Element(_inNamespace + "Order")?.Element(_inNamespace + "OrderID")?.Value;
 		}
 	}
 }
