@@ -30,7 +30,7 @@ namespace Storage.Mongo
 
         public async Task SaveContentAsync(string serviceName, Guid storageId, string content, DateTime? cDateTime = default(DateTime?))
         {
-            IMongoCollection<MongoDocument> document = _client.GetDatabase(_databaseName)
+            IMongoCollection<MongoDocument> collection = _client.GetDatabase(_databaseName)
                 .GetCollection<MongoDocument>(_filesCollectionName);
             
             var decompressed = Encoding.UTF8.GetBytes(content);
@@ -45,7 +45,7 @@ namespace Storage.Mongo
                 CompressType = CompressType.Lz4,
                 BinaryData = compressedData
             };
-            await document.InsertOneAsync(mongoDoc);
+            await collection.InsertOneAsync(mongoDoc);
         }
 
         public async Task<string> GetContentAsync(Guid storageId)
