@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 root=$(pwd)
-sql=003_DalPostgreSQL/src/dal/Dal.PostgreSQL/Sql
+sql=src/dal/Dal.PostgreSQL/Sql
 mongo_port=27017
 pids=()
 
