@@ -197,7 +197,7 @@ WHERE Service_User.ServiceID = @ServiceID
         {
             using (var connection = Connect())
             {
-                var id = connection.Query<short>(@"SELECT Queue.ID
+                var queueIds = connection.Query<short>(@"SELECT Queue.ID
 FROM Service
 INNER JOIN Queue ON Queue.ServiceID = Service.ID
 WHERE Service.ID = @ServiceId",
@@ -205,7 +205,7 @@ WHERE Service.ID = @ServiceId",
                     {
                         ServiceId = serviceId
                     });
-                foreach (var queueId in id)
+                foreach (var queueId in queueIds)
                     connection.Execute(@"INSERT INTO DocumentQueue
         (DocumentID
         ,QueueID

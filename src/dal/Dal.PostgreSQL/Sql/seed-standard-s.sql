@@ -1,4 +1,4 @@
--- StandardIn/StandardOut services (part 1): WSDL, producer on the In services, consumer and queue on the Out services
+-- StandardIn/StandardOut services, the S_ and GPZU pairs: WSDL, producer on the In services, consumer and queue on the Out services
 UPDATE Service SET SpecWsdlUrl = 'wsdl/' || Code || '/' || Code || '.wsdl' WHERE Code IN (
     'S_001_003_01', 'S_001_003_06', 'S_001_004_01', 'S_001_005_01', 'S_001_006_01', 'S_001_007_01', 'S_001_008_01',
     'S_001_009_01', 'S_002_001_01', 'S_002_001_06', 'S_004_002_03', 'S_006_001_01', 'S_006_002_01', 'S_006_003_01',

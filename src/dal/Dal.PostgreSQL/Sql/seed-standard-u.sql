@@ -1,4 +1,4 @@
--- StandardIn/StandardOut services (part 2): WSDL, configs, producer on the In services, consumer and queue on the Out services
+-- StandardIn/StandardOut services, the U_ pairs: WSDL, configs, producer on the In services, consumer and queue on the Out services
 UPDATE Service SET SpecWsdlUrl = 'wsdl/' || Code || '/' || Code || '.wsdl' WHERE Code IN (
     'U_003_325_IN', 'U_003_326_OUT', 'U_003_340_IN', 'U_003_341_OUT',
     'U_004_329_In', 'U_004_330_Out', 'U_004_331_IN', 'U_004_332_OUT', 'U_004_342_In', 'U_004_343_Out', 'U_004_344_In', 'U_004_345_Out',
