@@ -53,8 +53,8 @@ start_mongo() {
 }
 
 start_gateway() {
-    dotnet build -v q -nologo 004_SelroTia/src/SelroTia.csproj >/dev/null
-    cd 004_SelroTia/src
+    dotnet build -v q -nologo src/SelroTia/SelroTia.csproj >/dev/null
+    cd src/SelroTia
     ASPNETCORE_ENVIRONMENT=Development exec dotnet bin/Debug/net10.0/SelroTia.dll
 }
 
