@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 using RawRabbit;
 using ServiceResponse = SelroTia.Services.ServiceResponse;
 
-namespace SelroTia.Services.S_016_002
+namespace SelroTia.Services.S_016_005
 {
     public class S_016_005_02 : StandardOutService
     {
