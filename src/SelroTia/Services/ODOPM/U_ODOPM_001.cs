@@ -266,14 +266,14 @@ namespace SelroTia.Services.ODOPM
         private XDocument GetDictionaryRequest(int dictionaryId)
         {
             XNamespace soapenv = "http://schemas.xmlsoap.org/soap/envelope/";
-            XNamespace branolio = "http://ehd.mos.com/";
+            XNamespace ehd = "http://ehd.mos.com/";
 
             var soapOutMessageXml = new XDocument(
                  new XElement(soapenv + "Envelope",
                      new XAttribute(XNamespace.Xmlns + "NS1", soapenv.ToString()),
                      new XElement(soapenv + "Body",
-                        new XElement(branolio + "getDictItem",
-                            new XAttribute(XNamespace.Xmlns + "NS2", branolio.ToString()),
+                        new XElement(ehd + "getDictItem",
+                            new XAttribute(XNamespace.Xmlns + "NS2", ehd.ToString()),
                             new XElement("dictionaryId", dictionaryId),
                             new XElement("showDeleted", 0)
                         )
@@ -287,17 +287,17 @@ namespace SelroTia.Services.ODOPM
         private XDocument WrapmCdataMessage(XDocument message)
         {
             XNamespace soapenv = "http://schemas.xmlsoap.org/soap/envelope/";
-            XNamespace wsse = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
-            XNamespace branolio = "http://ehd.mos.com/";
+            XNamespace wsu = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
+            XNamespace ehd = "http://ehd.mos.com/";
 
             var wrappedSoapOutMessageXml = new XDocument(
                  new XElement(soapenv + "Envelope",
                      new XAttribute(XNamespace.Xmlns + "NS1", soapenv.ToString()),
-                     new XAttribute(XNamespace.Xmlns + "u", wsse.ToString()),
+                     new XAttribute(XNamespace.Xmlns + "u", wsu.ToString()),
                      new XElement(soapenv + "Body",
-                         new XAttribute(wsse + "Id", "body"),
-                            new XElement(branolio + "setDataIn",
-                            new XAttribute(XNamespace.Xmlns + "NS3", branolio.ToString()),
+                         new XAttribute(wsu + "Id", "body"),
+                            new XElement(ehd + "setDataIn",
+                            new XAttribute(XNamespace.Xmlns + "NS3", ehd.ToString()),
                             new XElement("xml", new XCData(message.ToString(SaveOptions.DisableFormatting)))
                        )
                   ))
