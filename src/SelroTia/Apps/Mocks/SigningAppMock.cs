@@ -27,10 +27,10 @@ namespace SelroTia.Apps.Mocks
 
             var document = XDocument.Parse(xml);
 
-            var securityElement = document.XPathSelectElement("/s1:Envelope/s1:Header/s2:Security/s3:Signature", namespaceManager);
-            if (securityElement != null)
+            var signatureElement = document.XPathSelectElement("/s1:Envelope/s1:Header/s2:Security/s3:Signature", namespaceManager);
+            if (signatureElement != null)
             {
-                securityElement.AddFirst(
+                signatureElement.AddFirst(
                     new XElement(ns + "SignedInfo", 
                         new XElement(ns + "CanonicalizationMethod", 
                             new XAttribute("Algorithm", "http://www.w3.org/2001/10/xml-exc-c14n#")),

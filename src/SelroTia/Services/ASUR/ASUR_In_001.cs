@@ -260,10 +260,10 @@ namespace SelroTia.Services.ASUR
                 asurManager.AddNamespace("a", "http://asguf.mos.ru/rkis_gu/coordinate/v5/");
 
 
-                var relatesTo = xDoc
+                var messageId = xDoc
                     .XPathSelectElement("/s:Envelope/s:Header/a:ServiceHeader/a:MessageId", asurManager)?.Value;
 
-                if (relatesTo == null)
+                if (messageId == null)
                 {
                     return ServiceResponse.InvalidRequest
                         .WithRequestId(msg.RequestId)
@@ -638,7 +638,7 @@ namespace SelroTia.Services.ASUR
             XNamespace oasisUtility = oasisUtilityNamespace;
 
             const string oasisSecurityNamespace = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
-            XNamespace oasisSecurityUtility = oasisSecurityNamespace;
+            XNamespace oasisSecurity = oasisSecurityNamespace;
 
             const string coordinateNamespace = "http://asguf.mos.ru/rkis_gu/coordinate/v5/";
             XNamespace coordinate = coordinateNamespace;
@@ -666,20 +666,20 @@ namespace SelroTia.Services.ASUR
                             relatesTo == null ? null : new XElement(coordinate + "RelatesTo", relatesTo),
                             new XElement(coordinate + "ServiceNumber", serviceNumber),
                             new XElement(coordinate + "RequestDateTime", DateTime.Now)),
-                        new XElement(oasisSecurityUtility + "Security",
+                        new XElement(oasisSecurity + "Security",
                             new XAttribute(soap + "actor", "RSMEVAUTH"),
-                            new XAttribute("xmlns", oasisSecurityUtility.ToString()),
-                            new XElement(oasisSecurityUtility + "BinarySecurityToken",
+                            new XAttribute("xmlns", oasisSecurity.ToString()),
+                            new XElement(oasisSecurity + "BinarySecurityToken",
                                 new XAttribute("EncodingType", Base64BinaryEncodingType),
                                 new XAttribute("ValueType", X509TokenProfileNamespace),
                                 new XAttribute(oasisUtility + "Id", "uuid-d8113b4b-cfee-46ae-ba44-ea97a362d5a1-100"),
-                                new XAttribute(XNamespace.Xmlns + "o", oasisSecurityUtility.ToString())),
+                                new XAttribute(XNamespace.Xmlns + "o", oasisSecurity.ToString())),
                             new XElement(signature + "Signature",
                                 new XAttribute("xmlns", signature.ToString()),
                                 new XElement(signature + "KeyInfo",
-                                    new XElement(oasisSecurityUtility + "SecurityTokenReference",
-                                        new XAttribute(XNamespace.Xmlns + "o", oasisSecurityUtility.ToString()),
-                                        new XElement(oasisSecurityUtility + "Reference",
+                                    new XElement(oasisSecurity + "SecurityTokenReference",
+                                        new XAttribute(XNamespace.Xmlns + "o", oasisSecurity.ToString()),
+                                        new XElement(oasisSecurity + "Reference",
                                             new XAttribute("URI", "#uuid-d8113b4b-cfee-46ae-ba44-ea97a362d5a1-100"),
                                             new XAttribute("ValueType", X509TokenProfileNamespace))))))),
                     new XElement(soap + "Body",

@@ -46,7 +46,7 @@ namespace SelroTia.Services.ODOPM
                 msg.LogContext["service_id"] = Name;
                 var rootNode = XDocument.Parse(msg.Content);
                 var xmlRaw = rootNode.Nodes()?.Aggregate("", (str, node) => str + node).ToString() ?? null;
-                var messageId = Guid.NewGuid();
+                var storageId = Guid.NewGuid();
 
                 if (!msg.UserId.HasValue)
                 {
@@ -59,13 +59,13 @@ namespace SelroTia.Services.ODOPM
                 var docId = _dal.AddDocument(msg.RequestId, new Document
                 {
                     ServiceID = Id,
-                    StorageId = messageId,
+                    StorageId = storageId,
                     cUserID = (short)msg.UserId
                 });
 
                 msg.DocumentId = docId;
 
-                await SaveContent(messageId, xmlRaw);
+                await SaveContent(storageId, xmlRaw);
                 await PublishToOutbound(msg);
 
                 return ServiceResponse.Ok.WithRequestId(msg.RequestId)

@@ -87,7 +87,7 @@ namespace SelroTia.Services.ODOPM
                             var doc = XDocument.Parse(msg.Content);
                             var requestId = doc.XPathSelectElement("/s:systemEventNotification/s:requestID", nsmgr)?.Value;
 
-                            var documentNumber = doc.XPathSelectElement("/s:systemEventNotification/s:resultCode", nsmgr)
+                            var resultCode = doc.XPathSelectElement("/s:systemEventNotification/s:resultCode", nsmgr)
                                 ?.Nodes().Aggregate(string.Empty, (str, node) => str + node.ToString());
 
                             var resultDescription = doc.XPathSelectElement("/s:systemEventNotification/s:resultDescription", nsmgr)?.Value;

@@ -28,11 +28,11 @@ namespace SelroTia.Services.S_001_003 {
 
         protected override void CorrectMessage (ServiceRequest msg) {
             var ns = (XNamespace) "http://issk.ugd.mos.ru/MGSN/ConclusionOfEquivalentControlIn/v1.0";
-            var xmlns = (XNamespace) "http://www.w3.org/2001/XMLSchema-instance";
+            var xsi = (XNamespace) "http://www.w3.org/2001/XMLSchema-instance";
             var docRoot = XDocument.Parse (msg.Content);
             var conclusionOfEquivalentControlInRoot = docRoot.Element (ns + "ConclusionOfEquivalentControlIn");
             if (conclusionOfEquivalentControlInRoot != null) {
-                conclusionOfEquivalentControlInRoot.Attribute (xmlns + "schemaLocation")?.Remove ();
+                conclusionOfEquivalentControlInRoot.Attribute (xsi + "schemaLocation")?.Remove ();
                 msg.Content = conclusionOfEquivalentControlInRoot.ToString ();
             }
         }

@@ -31,7 +31,7 @@ namespace SelroTia.Services.S_002_001_03
         private readonly ISigningApp _signingApp;
         private readonly IMgeApp _mgeApp;
         private readonly ITshedApp _tshedApp;
-        private ILogger _logger2;
+        private ILogger _signingAppLogger;
 
         public S_002_001_03(IBusClient bus, IDal dal, ILoggerFactory loggerFactory, StorageMongo storage, ISigningApp signingApp, IMgeApp mgeApp, ITshedApp tshedApp, ServiceXmlUrlResolver<S_002_001_03> xmlResolver, ServiceConfig<S_002_001_03, S_002_001_03Config> serviceConfig, IHostingEnvironment hostingEnvironment)
             : base(bus, dal, loggerFactory, storage, xmlResolver)
@@ -45,7 +45,7 @@ namespace SelroTia.Services.S_002_001_03
             _namespaceManager.AddNamespace("asurv3", _asurv3.ToString());
             _namespaceManager.AddNamespace("smev", _smev.ToString());
             _namespaceManager.AddNamespace("cmis", _cmis.ToString());
-            _logger2 = loggerFactory.CreateLogger<SigningApp>();
+            _signingAppLogger = loggerFactory.CreateLogger<SigningApp>();
         }
 
         protected override IEnumerable<string> ListenToExchanges { get; } = new[] { "S_002_001_03.process" };

@@ -42,11 +42,11 @@ namespace SelroTia.Services.S_006_004
                 xDoc.XPathSelectElement(
                     "/s1:ReestrOfConstructionsTorlatecPackageIn/s1:DocumentWithId/s2:ReestrOfConstructionsObject/s2:MGSNNumber",
                     namespaceManager)?.Value;
-            var xmlDecisionDate = xDoc.XPathSelectElement(
+            var updateDateTime = xDoc.XPathSelectElement(
                 "/s1:ReestrOfConstructionsTorlatecPackageIn/s1:DocumentWithId/s2:ReestrOfConstructionsObject/s2:UpdateDateTime",
                 namespaceManager)?.Value;
-            if (!string.IsNullOrEmpty(xmlDecisionDate))
-                document.OuterDateTime = DateTime.Parse(xmlDecisionDate, CultureInfo.InvariantCulture,
+            if (!string.IsNullOrEmpty(updateDateTime))
+                document.OuterDateTime = DateTime.Parse(updateDateTime, CultureInfo.InvariantCulture,
                     DateTimeStyles.AdjustToUniversal);
             return document;
         }

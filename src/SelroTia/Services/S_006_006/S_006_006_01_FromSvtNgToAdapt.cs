@@ -40,8 +40,8 @@ namespace SelroTia.Services.S_006_006
             namespaceManager.AddNamespace("s2", "http://xmlns.oracle.com/MSG_RC_ObjectNG");
             var xDoc = XDocument.Parse(content);
             document.OuterDocumentID = xDoc.XPathSelectElement("/s1:ObjectNGIn/s1:documentID", namespaceManager)?.Value;
-            var xmlDecisionDate = xDoc.XPathSelectElement("/s1:ObjectNGIn/s1:Object/s2:Object/s2:UpdateDateTime", namespaceManager)?.Value;
-            if (xmlDecisionDate != null) document.OuterDateTime = DateTime.Parse(xmlDecisionDate, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+            var updateDateTime = xDoc.XPathSelectElement("/s1:ObjectNGIn/s1:Object/s2:Object/s2:UpdateDateTime", namespaceManager)?.Value;
+            if (updateDateTime != null) document.OuterDateTime = DateTime.Parse(updateDateTime, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
             return document;
         }
     }

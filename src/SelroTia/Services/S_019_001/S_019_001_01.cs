@@ -59,16 +59,16 @@ namespace SelroTia.Services.S_019_001
 
             var ns = (XNamespace) "http://contracts-hub.example/ISSK/InvestContractsConfirmation/v1.0";
 
-            var soap = new XElement(ns + "investContractsEventNotification",
+            var notification = new XElement(ns + "investContractsEventNotification",
                 new XAttribute("xmlns", ns));
 
             if (serviceResponse.ResultCode == "000")
             {
-                soap.Add(new XElement(ns + "isOk", true));
+                notification.Add(new XElement(ns + "isOk", true));
             }
             else if (serviceResponse.ResultCode == "002")
             {
-                soap.Add(new XElement(ns + "isOk", false),
+                notification.Add(new XElement(ns + "isOk", false),
                     new XElement(ns + "error", "Password not found in EnvelopeHeader"));
             }
             else
@@ -76,7 +76,7 @@ namespace SelroTia.Services.S_019_001
                 return base.GetResponseContent(serviceResponse);
             }
 
-            return Soap.WrapIntoSoap(null, soap);
+            return Soap.WrapIntoSoap(null, notification);
         }
     }
 }

@@ -133,7 +133,7 @@ namespace SelroTia.Services.U_007
 
 			var documentId = getTagValue("documentID");
 			var action = convertAction(getTagValue("delete"));
-			var reqString = new XDocument(
+			var transformDocument = new XDocument(
 					new XElement("Transform",
 						new XElement("ServiceId", Id),
 						new XElement("DocumentId", documentId),
@@ -452,7 +452,7 @@ namespace SelroTia.Services.U_007
 						)
 					)
 				);
-			return reqString;
+			return transformDocument;
 		}
 	}
 }

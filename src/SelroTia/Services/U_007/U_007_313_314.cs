@@ -78,8 +78,8 @@ namespace SelroTia.Services.U_007
                     case "publishDoc":
                         {
                             var xd = XDocument.Parse(msg.FullSoapMessage);
-                            string fileName = xd.XPathSelectElement("/OdopmDocument/ServiceId")?.Value;
-                            if (fileName != Id.ToString())
+                            string serviceId = xd.XPathSelectElement("/OdopmDocument/ServiceId")?.Value;
+                            if (serviceId != Id.ToString())
                             {
                                 return ServiceResponseExtensions.AsSystemEvent(ServiceResponse.InvalidRequest
                                   .WithRequestId(msg.RequestId)
@@ -110,14 +110,14 @@ namespace SelroTia.Services.U_007
                             var messageContent = msg.Content;
                             var storageId = Guid.NewGuid();
                             var messageUuid = Guid.NewGuid().ToString();
-                            var messageId = _dal.AddDocument(messageUuid,
+                            var documentId = _dal.AddDocument(messageUuid,
                               new Dal.PostgreSQL.Entity.Document
                               {
                                   ServiceID = Id,
                                   StorageId = storageId,
                                   OuterDocumentNumber = asyncRequest.OuterRequestID
                               });
-                            msg.DocumentId = messageId;
+                            msg.DocumentId = documentId;
 
                             await SaveContent(storageId, messageContent);
                             asyncRequest.DocumentID = msg.DocumentId; //на случай если сервис попали в DLQ
@@ -246,14 +246,14 @@ namespace SelroTia.Services.U_007
                                 throw new ArgumentException("Не задано ни одного ППТ");
                             }
 
-                            foreach (var xelement in xtransformed)
+                            foreach (var xdocument in xtransformed)
                             {
                                 var asyncRequest = new AsyncRequest
                                 {
                                     MessageID = Guid.Parse(msg.RequestId),
                                     ServiceId = Id,
                                     UserID = (short)msg.UserId.Value,
-                                    OuterRequestID = xelement.XPathSelectElement("/Transform/Data/OdopmMessage/DOC_NUM")
+                                    OuterRequestID = xdocument.XPathSelectElement("/Transform/Data/OdopmMessage/DOC_NUM")
                                         .Value.ToLowerInvariant()
                                 };
 
@@ -263,8 +263,8 @@ namespace SelroTia.Services.U_007
                                 {
                                     RequestId = msg.RequestId,
                                     AsyncRequestId = asyncRequest.ID,
-                                    Content = xelement.ToString(),
-                                    FullSoapMessage = xelement.ToString(),
+                                    Content = xdocument.ToString(),
+                                    FullSoapMessage = xdocument.ToString(),
                                     UserId = (int)user.ID,
                                     UserName = user.Name,
                                     RequestType = "transform",

@@ -46,9 +46,9 @@ namespace SelroTia.Services.U_007
 			var ns = new XmlNamespaceManager(new NameTable());
 			ns.AddNamespace("ns1", _billBoards.NamespaceName);
 
-			var client = XDocument.Parse(request.Content);
+			var requestDocument = XDocument.Parse(request.Content);
 
-			return client.XPathSelectElements("/ns1:billboardsList/ns1:billboard", ns).Select(WrapBillBoard).ToArray();
+			return requestDocument.XPathSelectElements("/ns1:billboardsList/ns1:billboard", ns).Select(WrapBillBoard).ToArray();
 		}
 
 		private XDocument WrapBillBoard(XElement billBoard)

@@ -40,11 +40,11 @@ namespace SelroTia.Services.U_007
 
 		protected override IList<XDocument> GetOdopmRequestDocuments(ServiceRequest request)
 		{
-			var client = XDocument.Parse(request.Content);
+			var requestDocument = XDocument.Parse(request.Content);
 			var ns = new XmlNamespaceManager(new NameTable());
 			ns.AddNamespace("ns1", _conclusion.NamespaceName);
 
-			return client.XPathSelectElements("/ns1:ExpertiseConclusionOdopm", ns).Select(WrapExpertiseConclusion).ToList();
+			return requestDocument.XPathSelectElements("/ns1:ExpertiseConclusionOdopm", ns).Select(WrapExpertiseConclusion).ToList();
 		}
 
 		private XDocument WrapExpertiseConclusion(XElement expertiseConclusion)

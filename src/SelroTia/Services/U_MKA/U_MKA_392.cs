@@ -19,7 +19,7 @@ namespace SelroTia.Services.U_MKA
 	    private ServiceConfig<U_MKA_392, U_MKA_392Config> U_MKA_392Config;
 	    protected override string OdopmRequestDocumentElementName => "реестра документов";
 
-	    private XNamespace _ruleNamespace =
+	    private XNamespace _documentRegisterNamespace =
 			(XNamespace) "http://bus.cityplanning.example/MKA/DocumentRegister/v1.0";
 		public U_MKA_392(IBusClient bus, IDal dal, IMemoryCache configCache, ILoggerFactory logger, StorageMongo storage, ServiceXmlUrlResolver<U_MKA_392> xmlResolver, ServiceConfig<U_MKA_392, U_MKA_392Config> serviceConfig)
             : base(bus, dal, configCache, logger, storage, xmlResolver)
@@ -30,26 +30,26 @@ namespace SelroTia.Services.U_MKA
 	    protected override System.Collections.Generic.IList<XDocument> GetOdopmRequestDocuments(ServiceRequest request)
 	    {
 		    var namespaceManager = new System.Xml.XmlNamespaceManager(new System.Xml.NameTable());
-		    namespaceManager.AddNamespace("ns1", _ruleNamespace.NamespaceName);
+		    namespaceManager.AddNamespace("ns1", _documentRegisterNamespace.NamespaceName);
 
 		    return XDocument.Parse(request.Content)
 			    .XPathSelectElements("/ns1:documentRegister", namespaceManager)
-			    .Select(WrapRuleList)
+			    .Select(WrapDocumentRegister)
 			    .ToArray();
 	    }
 
-	    private XDocument WrapRuleList(XElement rule)
+	    private XDocument WrapDocumentRegister(XElement documentRegister)
 	    {
 		    Func<string, System.Collections.Generic.IEnumerable<XElement>> getChildren = (tagname) =>
-			    rule.Elements(_ruleNamespace + tagname);
+			    documentRegister.Elements(_documentRegisterNamespace + tagname);
 
 		    Func<string, bool> hasChild = (tagname) =>
-			    !string.IsNullOrEmpty(rule.Element(_ruleNamespace + tagname)?.Value);
+			    !string.IsNullOrEmpty(documentRegister.Element(_documentRegisterNamespace + tagname)?.Value);
 
 
 		    Func<string, string> getChild = (tagname) =>
 		    {
-			    var value = rule.Element(_ruleNamespace + tagname)?.Value;
+			    var value = documentRegister.Element(_documentRegisterNamespace + tagname)?.Value;
 			    if (value == null)
 			    {
 				    throw new ArgumentException($"{tagname} не задан в реестре");

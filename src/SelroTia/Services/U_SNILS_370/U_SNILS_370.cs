@@ -186,10 +186,10 @@ namespace SelroTia.Services.U_SNILS_370
                             throw new ArgumentException("UserId не задан");
                         }
 
-                        long messageId = _dal.GenerateAsurServiceNumberForService(
+                        long requestNumber = _dal.GenerateAsurServiceNumberForService(
                             _config.Custom.FromOrgCode, _config.Custom.ToOrgCode, _config.Custom.SystemCode);
                         string serviceNumber = $"{_config.Custom.FromOrgCode}-{_config.Custom.SystemCode}-{_config.Custom.ServiceTypeCode}" +
-                                               $"-000000/{DateTime.UtcNow:yy}/{messageId}";
+                                               $"-000000/{DateTime.UtcNow:yy}/{requestNumber}";
 
                         var requestId = Guid.NewGuid().ToString();
                         var content = new XElement("SendTask",

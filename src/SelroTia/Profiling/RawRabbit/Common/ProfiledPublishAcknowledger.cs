@@ -17,10 +17,10 @@ namespace SelroTia.Profiling.RawRabbit.Common
             _wrappedType = _wrapped.GetType().Name;
         }
 
-        public async Task GetAckTask(IModel result)
+        public async Task GetAckTask(IModel channel)
         {
             using (MiniProfiler.Current.Step(_wrappedType + ".GetAckTask"))
-                await _wrapped.GetAckTask(result).ConfigureAwait(false);
+                await _wrapped.GetAckTask(channel).ConfigureAwait(false);
         }
     }
 }
