@@ -96,8 +96,7 @@ namespace SelroTia.Controllers
             {
                 using (StreamReader reader = new StreamReader(Request.Body))
                 {
-                    var body = await reader.ReadToEndAsync();
-                    requestBody = body;
+                    requestBody = await reader.ReadToEndAsync();
                 }
 
                 service = _serviceContainer.GetServiceByName(serviceName);
@@ -124,7 +123,7 @@ namespace SelroTia.Controllers
                     requestType = Soap.ParseSoapHeader(Request.Headers, true);
                     serviceRequest = new ServiceRequest
                     {
-                        RequestId = requestId.ToString(),
+                        RequestId = requestId,
                         RequestType = requestType,
                         Content = requestContent,
                         FullSoapMessage = requestBody,
@@ -142,7 +141,7 @@ namespace SelroTia.Controllers
                     requestType = requestMethod.ToLower();
                     serviceRequest = new ServiceRequest
                     {
-                        RequestId = requestId.ToString(),
+                        RequestId = requestId,
                         RequestType = requestType,
                         Content = requestContent,
                         FullSoapMessage = requestBody,

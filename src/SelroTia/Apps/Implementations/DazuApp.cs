@@ -35,7 +35,7 @@ namespace SelroTia.Apps.Implementations
 
 		private async Task<string> Send(string url, string soapAction, TimeSpan requestTimeout, string username, string password, string requestBody, IDictionary<string, object> logContext)
 		{
-			var statusCode = (int)-1;
+			var statusCode = -1;
 			var body = (string)null;
 
 			var request = new RestRequest(Method.POST)

@@ -32,7 +32,7 @@ namespace SelroTia.Apps.Implementations
 
 		public async Task<string> PutMessage(string url, string requestBody, TimeSpan requestTimeout, IDictionary<string, object> logContext)
 		{
-			var statusCode = (int)-1;
+			var statusCode = -1;
 			var content = (string)null;
 
 			var request = new RestRequest(Method.POST)

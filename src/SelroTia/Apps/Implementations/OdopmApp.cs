@@ -69,7 +69,7 @@ namespace SelroTia.Apps.Implementations
 
 		private async Task<string> Send(string url, string userName, string password, TimeSpan requestTimeout, string requestBody, IDictionary<string, object> logContext, string soapaction)
 		{
-			var responseStatusCode = (int)-1;
+			var responseStatusCode = -1;
 			var responseBody = (string)null;
 
 			var request = new RestRequest(Method.POST)

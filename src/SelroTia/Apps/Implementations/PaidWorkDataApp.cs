@@ -28,7 +28,7 @@ namespace SelroTia.Apps.Implementations
 
 		public async Task<string> GetDocuments(string url, TimeSpan requestTimeout, int tryCount, string requestBody, IDictionary<string, object> logContext)
 		{
-			var responseStatusCode = (int)-1;
+			var responseStatusCode = -1;
 			var responseBody = (string)null;
 
 			var request = new RestRequest(Method.POST)

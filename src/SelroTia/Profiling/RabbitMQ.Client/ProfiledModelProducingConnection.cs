@@ -53,8 +53,8 @@ namespace SelroTia.Profiling.RabbitMQ.Client
         public IList<ShutdownReportEntry> ShutdownReport => _wrapped.ShutdownReport;
         public string ClientProvidedName => _wrapped.ClientProvidedName;
         public ConsumerWorkService ConsumerWorkService => _wrapped.ConsumerWorkService;
-        public int LocalPort => ((NetworkConnection) _wrapped).LocalPort;
-        public int RemotePort => ((NetworkConnection) _wrapped).RemotePort;
+        public int LocalPort => _wrapped.LocalPort;
+        public int RemotePort => _wrapped.RemotePort;
         
         #endregion
         

@@ -45,7 +45,7 @@ namespace SelroTia.Services.ODOPM
             {
                 msg.LogContext["service_id"] = Name;
                 var rootNode = XDocument.Parse(msg.Content);
-                var xmlRaw = rootNode.Nodes()?.Aggregate("", (str, node) => str + node).ToString() ?? null;
+                var xmlRaw = rootNode.Nodes()?.Aggregate("", (str, node) => str + node);
                 var storageId = Guid.NewGuid();
 
                 if (!msg.UserId.HasValue)

@@ -251,9 +251,7 @@ namespace SelroTia.Services.ODOPM
                     return result;
                 });
 
-            var odopmResultXml = odopmResult;
-
-            var odopmId = await _odopmApp.GetIdByNameFromDictionary(odopmResultXml, name);
+            var odopmId = await _odopmApp.GetIdByNameFromDictionary(odopmResult, name);
 
             if (odopmId == null)
             {

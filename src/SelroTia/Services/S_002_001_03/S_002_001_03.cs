@@ -423,7 +423,6 @@ namespace SelroTia.Services.S_002_001_03
                                 new XElement(_asurv3 + "PlanDate", DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.ffffffzzz")));
 
                             var syncResult = await Sign(msg,WrapAsurMessage("getDocumentsResponse", "PROCESS", WrapAppData(false, taskProcess)));
-                            string syncResult1 = syncResult;
 
                             XDocument task = new XDocument(
                                 new XElement("Task",
@@ -446,7 +445,7 @@ namespace SelroTia.Services.S_002_001_03
                             return ServiceResponse.Ok
                                 .WithDescription("Сохранение документов прошло успешно")
                                 .WithRequestId(msg.RequestId).WithLogContext(msg.LogContext)
-                                .WithContent(syncResult1);
+                                .WithContent(syncResult);
                         }
                         else
                         {
@@ -577,11 +576,10 @@ namespace SelroTia.Services.S_002_001_03
 
         public XElement WrapErrorTaskResult(string rejectReason, string comment)
         {
-            XElement xXElement = new XElement(_asurv3 + "TaskResult",
+            return new XElement(_asurv3 + "TaskResult",
                 new XElement(_asurv3 + "RejectReason", rejectReason),
                 new XElement(_asurv3 + "Comment", comment)
             );
-            return xXElement;
         }
 
         public XDocument WrapAsurMessage(string responseType, string status, XElement appData, XElement appDocument = null)
@@ -658,8 +656,7 @@ namespace SelroTia.Services.S_002_001_03
                     new XAttribute(_soapEnvelope + "actor", "RSMEVAUTH"),
                     new XAttribute(XNamespace.Xmlns + "wsse", _o.ToString()));
             }
-            string result = signResult?.ToString();
-            return result;
+            return signResult?.ToString();
         }
 
         private void AddError(AsyncRequest asurRequest, string errorText)

@@ -211,7 +211,7 @@ namespace SelroTia.Services.S_018_001_03
 
         public XDocument WrapAsurMessage(string responseType, string status, XElement appData, XElement appDocument = null)
         {
-            var x = new XDocument(
+            return new XDocument(
                 new XElement(_soapEnvelope + "Envelope",
                 new XAttribute(XNamespace.Xmlns + "ds", _xmldsig),
                 new XAttribute(XNamespace.Xmlns + "soapenv", _soapEnvelope),
@@ -252,8 +252,6 @@ namespace SelroTia.Services.S_018_001_03
                 new XElement(_smev+"Date", DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz")),
                 new XElement(_smev+"ExchangeType", ServiceConfig.Custom.ExchangeType)),
                 new XElement(_smev+"MessageData", appData, appDocument)))));
-
-            return x;
         }
 
         public async Task<string> Sign(ServiceRequest msg, XDocument document)

@@ -58,7 +58,7 @@ namespace SelroTia.Services.U_MKA
 		    };
 		
 
-		    var d = new XDocument(
+		    return new XDocument(
 			    new XElement("Transform",
 				    new XElement("ServiceId", Id),
 				    new XElement("Data",
@@ -112,7 +112,6 @@ namespace SelroTia.Services.U_MKA
 								    )))
 							    : null
 					    )))));
-		    return (d);
 	    }
     }
 
