@@ -151,7 +151,7 @@ namespace SelroTia.Services.ASUR
                                 AsyncRequestID = asyncRequest.ID,
                                 MessageID = msg.RequestId.ToLowerInvariant(),
                                 OuterMessageID = id.ToString().ToLowerInvariant(),
-                                AsurMessageTypeID = 0
+                                AsurMessageTypeID = (byte)AsurMessageType.SendTask
                             };
                             _dal.AddAsurMessage(asurMsg);
                             var wrapped = WrapAsurMessage(id, asyncRequest.ServiceNumber, fromOrgCode, toOrgCode, null, task.Root);
@@ -357,7 +357,7 @@ namespace SelroTia.Services.ASUR
             {
                 AsyncRequestID = asyncRequest.ID,
                 MessageID = msg.RequestId.ToLowerInvariant(),
-                AsurMessageTypeID = 1,
+                AsurMessageTypeID = (byte)AsurMessageType.InAck,
                 OuterMessageID = messageId.ToString().ToLowerInvariant(),
                 ProviderID = null,
                 StatusCode = errorCode,
@@ -490,7 +490,7 @@ namespace SelroTia.Services.ASUR
                             }
                         }
 
-                        asurMessage.AsurMessageTypeID = 2;
+                        asurMessage.AsurMessageTypeID = (byte)AsurMessageType.Middle;
                         asurMessageId = _dal.AddAsurMessage(asurMessage);
                         break;
 
@@ -506,14 +506,14 @@ namespace SelroTia.Services.ASUR
                     case 1008:
                     //отказано в предоставлении сведений
                     case 1009:
-                        asurMessage.AsurMessageTypeID = 4;
+                        asurMessage.AsurMessageTypeID = (byte)AsurMessageType.Final;
                         asurMessageId = _dal.AddAsurMessage(asurMessage);
                         var note1 = request.XPathSelectElement("a:Note", asurManager);
                         AddError(asyncRequest, note1?.Value ?? "Нет описания ошибки");
                         break;
                     //исполнен успешно
                     case 1004:
-                        asurMessage.AsurMessageTypeID = 4;
+                        asurMessage.AsurMessageTypeID = (byte)AsurMessageType.Final;
                         asurMessageId = _dal.AddAsurMessage(asurMessage);
 
                         var reply = request.XPathSelectElement("a:Documents/a:ServiceDocument", asurManager);
@@ -550,7 +550,7 @@ namespace SelroTia.Services.ASUR
                     AsyncRequestID = asyncRequest.ID,
                     MessageID = msg.RequestId.ToLowerInvariant(),
                     OuterMessageID = ackMessageId.ToString().ToLowerInvariant(),
-                    AsurMessageTypeID = 3,
+                    AsurMessageTypeID = (byte)AsurMessageType.OutAck,
                     RelatesTo = asurMessageId,
                     StatusCode = 0 //queued to be processed by outer service
                 };
